@@ -3,7 +3,6 @@ using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.Infrastructure.DataAccess;
 using Microsoft.AspNetCore.Components;
 using TELTATRO.CRM.Core.Domain.Account.Commands;
-using TELTATRO.CRM.UI.Components.Shared;
 
 namespace TELTATRO.CRM.UI.Components.Pages
 {
@@ -262,7 +261,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
             _confirmArchiveCompany = false;
 
             // 1. Cancel sequences on all opportunities
-            var activeSeqs = await CrmApi.GetSequencesAsync(null, includeComplete: true);
+            var activeSeqs = await CrmApi.GetSequencesAsync(null, active: null);
             // Only sequences whose OpportunityAggregateID is in the page's loaded Opportunities
             // are cancelled; the list comes from the last Load, so opportunities added since then
             // are not covered. Completed sequences are included in the fetch and get a

@@ -1,16 +1,10 @@
 using TELTATRO.CQRS.Core.CQRS;
-using TELTATRO.CQRS.Core.Domain.Contracts;
 using TELTATRO.CRM.Core.Domain.Account.Commands;
 using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components.Api;
-using TELTATRO.CRM.UI.Components.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using NS.UI.Components.Shared.Models;
-using Syncfusion.Blazor.Buttons;
-using Syncfusion.Blazor.DropDowns;
-using Syncfusion.Blazor.Inputs;
 
 namespace TELTATRO.CRM.UI.Components.Pages;
 

@@ -1,6 +1,5 @@
 using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components.Api;
-using TELTATRO.CRM.UI.Components.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

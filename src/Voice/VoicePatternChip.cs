@@ -1,10 +1,6 @@
 using TELTATRO.CRM.Infrastructure.Voice;
-using TELTATRO.CRM.UI.Components.Account;
-using TELTATRO.CRUD.UI.Components.Base;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using NS.UI.Components.Indicators;
-using NS.UI.DataAccess.Services;
 
 namespace TELTATRO.CRM.UI.Components.Voice;
 

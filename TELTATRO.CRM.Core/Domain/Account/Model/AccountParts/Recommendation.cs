@@ -1,0 +1,8 @@
+namespace TELTATRO.CRM.Core.Domain.Account.Model.AccountParts;
+
+public enum Recommendation
+{
+    Yes,
+    Maybe,
+    No,
+}

@@ -1,0 +1,38 @@
+using Npgsql;
+using TELTATRO.CQRS.Core.CQRS;
+using TELTATRO.CRM.Example.Components;
+using TELTATRO.Data.Core.Repositories;
+
+namespace TELTATRO.CRM.Example;
+
+public static class ExampleHost
+{
+    public static void Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        // The library's and the framework's files (_content/, _framework/) in every environment.
+        builder.WebHost.UseStaticWebAssets();
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        AddServices(builder.Services, builder.Configuration);
+
+        var app = builder.Build();
+        app.UseStaticFiles();
+        app.UseAntiforgery();
+        app.MapStaticAssets();
+        app.MapRazorComponents<App>()
+            .AddInteractiveServerRenderMode()
+            .AddAdditionalAssemblies(typeof(TELTATRO.CRM.UI.Components.Pages.Campaigns).Assembly);
+        app.Run();
+    }
+
+    /// <summary>
+    /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
+    /// StandIns:ServerUrl (the stand-in server).
+    /// </summary>
+    public static void AddServices(IServiceCollection services, IConfiguration config)
+    {
+        services.AddSingleton(_ => NpgsqlDataSource.Create(config.GetConnectionString("Crm")!));
+        services.AddSingleton(typeof(IEntityRepositoryCache<,>), typeof(EntityRepositoryCache<,>));
+        services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
+    }
+}

@@ -1,0 +1,94 @@
+using Bunit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+using TELTATRO.CRM.Example;
+using TELTATRO.StandIns.Server;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TELTATRO.CRM.Tests;
+
+/// <summary>
+/// A fresh database (crm_test on the PostgreSQL that .ci/run or `start.sh db` starts; CRM_TEST_PG
+/// overrides the server) and the stand-in server on a free port of 127.0.0.1.
+/// </summary>
+public sealed class CrmFixture : IAsyncLifetime
+{
+    public static readonly string Root = FindRoot();
+    private static readonly string Server = Environment.GetEnvironmentVariable("CRM_TEST_PG") ?? "Host=127.0.0.1;Port=55432;Username=postgres";
+    public string ConnectionString { get; } = Server + ";Database=crm_test";
+    public string ServerUrl { get; private set; } = "";
+    public NpgsqlDataSource DataSource { get; private set; } = null!;
+    private WebApplication _server = null!;
+
+    public async Task InitializeAsync()
+    {
+        await using (var admin = NpgsqlDataSource.Create(Server + ";Database=postgres"))
+        {
+            await admin.CreateCommand("DROP DATABASE IF EXISTS crm_test WITH (FORCE)").ExecuteNonQueryAsync();
+            await admin.CreateCommand("CREATE DATABASE crm_test").ExecuteNonQueryAsync();
+        }
+        DataSource = NpgsqlDataSource.Create(ConnectionString);
+        await RunFile("stubs/stand-ins.sql");
+        _server = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--ConnectionStrings:Crm=" + ConnectionString });
+        await _server.StartAsync();
+        ServerUrl = _server.Urls.First();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.StopAsync();
+        await DataSource.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Back to the sample data alone.
+    /// </summary>
+    public void Reset()
+    {
+        DataSource.CreateCommand("TRUNCATE stand_in_entities").ExecuteNonQuery();
+        RunFile("stubs/sample-data.sql").GetAwaiter().GetResult();
+    }
+
+    public Task RunFile(string path) => DataSource.CreateCommand(File.ReadAllText(Path.Combine(Root, path))).ExecuteNonQueryAsync();
+
+    public IConfiguration Config(Dictionary<string, string?>? more = null) => new ConfigurationBuilder()
+        .AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:Crm"] = ConnectionString,
+            ["StandIns:ServerUrl"] = ServerUrl,
+        })
+        .AddInMemoryCollection(more ?? new())
+        .Build();
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "TELTATRO.CRM.sln"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+}
+
+[CollectionDefinition("crm")]
+public class CrmCollection : ICollectionFixture<CrmFixture> { }
+
+/// <summary>
+/// A bUnit context wired as the example wires the host, on the sample data.
+/// </summary>
+[Collection("crm")]
+public abstract class CrmTest : BunitContext
+{
+    protected readonly CrmFixture Fixture;
+
+    protected CrmTest(CrmFixture fixture)
+    {
+        Fixture = fixture;
+        fixture.Reset();
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+        ExampleHost.AddServices(Services, fixture.Config());
+    }
+
+    protected static AngleSharp.Dom.IElement Row<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent
+        => cut.FindAll("tbody tr").Single(r => r.TextContent.Contains(text));
+}
