@@ -42,8 +42,9 @@ fi
 
 dotnet build -v q -nologo
 trap 'kill 0' EXIT
-dotnet run --no-build --project stubs/TELTATRO.StandIns.Server -- --urls http://127.0.0.1:5081 "--ConnectionStrings:Crm=$DB" &
+STANDINS=http://127.0.0.1:5081
+dotnet run --no-build --project stubs/TELTATRO.StandIns.Server -- --urls $STANDINS "--ConnectionStrings:Crm=$DB" &
 dotnet run --no-build --project example -- --urls http://127.0.0.1:5080 "--ConnectionStrings:Crm=$DB" \
-    --StandIns:ServerUrl=http://127.0.0.1:5081 &
+    --StandIns:ServerUrl=$STANDINS --CrmApi:BaseUrl=$STANDINS --CrmDeepLinkBaseUrl=http://127.0.0.1:5080 &
 echo "Open http://127.0.0.1:5080/campaigns"
 wait

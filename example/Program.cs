@@ -1,6 +1,7 @@
 using Npgsql;
 using TELTATRO.CQRS.Core.CQRS;
 using TELTATRO.CRM.Example.Components;
+using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.Data.Core.Repositories;
 
 namespace TELTATRO.CRM.Example;
@@ -27,12 +28,13 @@ public static class ExampleHost
 
     /// <summary>
     /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
-    /// StandIns:ServerUrl (the stand-in server).
+    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions).
     /// </summary>
     public static void AddServices(IServiceCollection services, IConfiguration config)
     {
         services.AddSingleton(_ => NpgsqlDataSource.Create(config.GetConnectionString("Crm")!));
         services.AddSingleton(typeof(IEntityRepositoryCache<,>), typeof(EntityRepositoryCache<,>));
+        services.AddCrmApiClient(o => config.GetSection("CrmApi").Bind(o));
         services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
     }
 }

@@ -28,6 +28,7 @@ public static class StandInServer
             var error = await backend.Apply(tenant, command);
             return error == null ? Results.Ok() : Results.NotFound(error);
         });
+        CrmApi.Map(app);
         return app;
     }
 }

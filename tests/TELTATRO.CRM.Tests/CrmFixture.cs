@@ -58,6 +58,7 @@ public sealed class CrmFixture : IAsyncLifetime
         {
             ["ConnectionStrings:Crm"] = ConnectionString,
             ["StandIns:ServerUrl"] = ServerUrl,
+            ["CrmApi:BaseUrl"] = ServerUrl,
         })
         .AddInMemoryCollection(more ?? new())
         .Build();

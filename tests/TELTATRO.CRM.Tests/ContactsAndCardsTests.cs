@@ -1,0 +1,88 @@
+using TELTATRO.CRM.Core.Model;
+using TELTATRO.CRM.UI.Components.Api;
+using TELTATRO.CRM.UI.Components.Embed;
+using TELTATRO.CRM.UI.Components.Pages;
+using TELTATRO.Data.Core.Repositories;
+
+namespace TELTATRO.CRM.Tests;
+
+public class ContactsTests : CrmTest
+{
+    private const string Sam = "d0000000-0000-4000-8000-000000000002";
+
+    public ContactsTests(CrmFixture fixture) : base(fixture) { }
+
+    [Fact]
+    public void Contacts_search_as_you_type_and_filter_by_role()
+    {
+        var cut = Render<Contacts>();
+        cut.WaitForAssertion(() => Assert.Contains("5 contacts", cut.Markup));
+        Assert.Equal("contact/" + Sam, Row(cut, "Sam").QuerySelector("a")!.GetAttribute("href"));
+
+        cut.Find("input").Input("  SHAH ");
+        Assert.Contains("1 contacts", cut.Markup);
+        cut.Find("input").Input("acme logistics");
+        Assert.Contains("2 contacts", cut.Markup);
+        cut.Find("input").Input("");
+        cut.Find("select").Change("DecisionMaker");
+        Assert.Equal(new[] { "Priya Shah", "Dana Reyes" }.Order(), cut.FindAll("tbody strong").Select(s => s.TextContent).Order());
+    }
+
+    [Fact]
+    public void Contact_edit_saves_through_UpdateContact_and_reloads()
+    {
+        var cut = Render<ContactEdit>(p => p.Add(c => c.ContactID, Sam));
+        cut.WaitForAssertion(() => Assert.Contains("Sam Ortiz", cut.Find("h4").TextContent));
+        Assert.All(cut.FindAll("a").Where(a => a.TextContent.Contains("Company") || a.TextContent == "Cancel"),
+            a => Assert.Equal("company/c0000000-0000-4000-8000-000000000001", a.GetAttribute("href")));
+
+        cut.FindAll("input")[1].Change("Ortiz-Vega");
+        cut.Find("input[type=checkbox]").Change(true);
+        cut.FindAll("button").Single(b => b.TextContent == "Save").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Sam Ortiz-Vega", cut.Find("h4").TextContent));
+        Assert.Contains("Contact saved", cut.Markup);
+        var stored = Services.GetRequiredService<IEntityRepositoryCache<Contact, Guid>>().GetRepositoryForTenant("ARM").Result.GetByID(Guid.Parse(Sam)).Result!;
+        Assert.Equal(("Ortiz-Vega", "DecisionMaker"), (stored.LastName, stored.ContactStatus));
+    }
+
+    [Fact]
+    public void A_contact_id_that_is_no_guid_stays_loading()
+    {
+        var cut = Render<ContactEdit>(p => p.Add(c => c.ContactID, "not-a-guid"));
+        Assert.Contains("Loading...", cut.Markup);
+    }
+}
+
+public class MiniCardTests : CrmTest
+{
+    public MiniCardTests(CrmFixture fixture) : base(fixture) { }
+
+    [Fact]
+    public void Cards_show_the_record_with_its_link()
+    {
+        var company = Render<CompanyMiniCard>(p => p.Add(c => c.Id, Guid.Parse("c0000000-0000-4000-8000-000000000002")).Add(c => c.CrmDeepLinkBaseUrl, "http://crm.test/"));
+        company.WaitForAssertion(() => Assert.Contains("Bright Health Clinics", company.Markup));
+        Assert.Contains("Priya", company.Markup);
+        Assert.Contains("http://crm.test/company/c0000000-0000-4000-8000-000000000002", company.Markup);
+
+        var opp = Render<OpportunityMiniCard>(p => p.Add(c => c.Id, Guid.Parse("e0000000-0000-4000-8000-000000000003")).Add(c => c.CrmDeepLinkBaseUrl, "http://crm.test"));
+        opp.WaitForAssertion(() => Assert.Contains("Bright billing cleanup", opp.Markup));
+        Assert.Contains("BRIGHT", opp.Markup);
+        Assert.Contains("http://crm.test/opportunity/e0000000-0000-4000-8000-000000000003", opp.Markup);
+    }
+
+    [Fact]
+    public void An_unknown_id_is_not_found()
+    {
+        var cut = Render<OpportunityMiniCard>(p => p.Add(c => c.Id, Guid.NewGuid()));
+        cut.WaitForAssertion(() => Assert.Contains("not found in CRM.", cut.Markup));
+    }
+
+    [Fact]
+    public void A_server_that_is_down_is_a_lookup_failure()
+    {
+        Services.Configure<CrmApiClientOptions>(o => o.BaseUrl = "http://127.0.0.1:1");
+        var cut = Render<CompanyMiniCard>(p => p.Add(c => c.Id, Guid.NewGuid()));
+        cut.WaitForAssertion(() => Assert.Contains("CRM lookup failed: ", cut.Markup));
+    }
+}
