@@ -27,7 +27,7 @@ start_db() {
 load_db() {
     local psql="psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p $PGPORT -U postgres"
     $psql -d postgres -c "DROP DATABASE IF EXISTS crm WITH (FORCE)" -c "CREATE DATABASE crm"
-    $psql -d crm -f stubs/stand-ins.sql -f stubs/sample-data.sql
+    $psql -d crm -f stubs/stand-ins.sql -f TELTATRO.CRM.Infrastructure/schema.sql -f stubs/sample-data.sql
 }
 
 start_db

@@ -1,6 +1,7 @@
 using Npgsql;
 using TELTATRO.CQRS.Core.CQRS;
 using TELTATRO.CRM.Example.Components;
+using TELTATRO.CRM.Infrastructure.DataAccess;
 using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.Data.Core.Repositories;
 
@@ -34,6 +35,7 @@ public static class ExampleHost
     {
         services.AddSingleton(_ => NpgsqlDataSource.Create(config.GetConnectionString("Crm")!));
         services.AddSingleton(typeof(IEntityRepositoryCache<,>), typeof(EntityRepositoryCache<,>));
+        services.AddSingleton<DefinedListRepository>();
         services.AddCrmApiClient(o => config.GetSection("CrmApi").Bind(o));
         services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
     }

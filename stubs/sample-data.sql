@@ -1,4 +1,6 @@
--- Sample data for the example and the stand-ins (tenant ARM).
+-- Sample data for the example and the tests (tenant ARM); it replaces whatever the tables hold.
+TRUNCATE stand_in_entities, defined_list_items RESTART IDENTITY;
+
 INSERT INTO stand_in_entities (tenant, entity_type, id, data) VALUES
 ('ARM', 'OrganizationAccount', 'c0000000-0000-4000-8000-000000000001', '{"_id": "c0000000-0000-4000-8000-000000000001", "OrgCode": "ACME", "OrgName": "Acme Logistics", "OrgPhone": "512-555-0100", "OrgWebsite": "https://acme.example", "IndustryVertical": "Logistics", "City": "Austin", "State": "TX", "AccountStatus": "Lead", "CampaignCode": "2026.1-LR-TX", "Recommendation": "Yes", "LeadNotes": "Met at the expo; runs 40 trucks.", "WorkstreamScore": 7, "B380Score": 6, "EmployeeCountEstimate": 120}'),
 ('ARM', 'OrganizationAccount', 'c0000000-0000-4000-8000-000000000002', '{"_id": "c0000000-0000-4000-8000-000000000002", "OrgCode": "BRIGHT", "OrgName": "Bright Health Clinics", "OrgPhone": "303-555-0142", "OrgWebsite": "https://bright.example", "IndustryVertical": "Healthcare", "City": "Denver", "State": "CO", "AccountStatus": "Account", "CampaignCode": "2026.2-CL-BR", "Recommendation": "Maybe", "LeadNotes": null, "WorkstreamScore": 5, "B380Score": 8, "EmployeeCountEstimate": 350}'),
@@ -41,3 +43,23 @@ INSERT INTO stand_in_entities (tenant, entity_type, id, data) VALUES
 ('ARM', 'SystemLog', '90000000-0000-4000-8000-000000000006', '{"_id": "90000000-0000-4000-8000-000000000006", "JobName": "next_actions", "Status": "error", "DurationMs": 95, "CreatedAt": "2026-12-11T13:00:01Z", "OutputSummary": "{\"error\": \"agents service unavailable\"}"}'),
 ('ARM', 'SystemLog', '90000000-0000-4000-8000-000000000007', '{"_id": "90000000-0000-4000-8000-000000000007", "JobName": "follow_up_check", "Status": "success", "DurationMs": 450, "CreatedAt": "2026-12-10T11:00:01Z", "OutputSummary": "{\"follow_ups_due\": 1}"}')
 ON CONFLICT DO NOTHING;
+
+INSERT INTO defined_list_items (defined_list_type, defined_list_value, defined_list_description, defined_list_default, defined_list_sort) VALUES
+('Industry', 'Logistics', NULL, true, 1),
+('Industry', 'Healthcare', NULL, false, 2),
+('Industry', 'Manufacturing', NULL, false, 3),
+('Industry', 'Retail', NULL, false, 4),
+('Industry', 'Professional Services', NULL, false, 5),
+('CampaignType', 'LeeResearch', 'Lee Research', true, 1),
+('CampaignType', 'ColdOutreach', 'Cold Outreach', false, 2),
+('CampaignType', 'WarmNetwork', 'Warm Network', false, 3),
+('CampaignType', 'ExpoFollowUp', 'Expo Follow-up', false, 4),
+('CampaignType', 'Referral', 'Referral', false, 5),
+('CampaignType', 'Manual', 'Manual', false, 6),
+('NoteType', 'Call', NULL, true, 1),
+('NoteType', 'Meeting', NULL, false, 2),
+('NoteType', 'Email', NULL, false, 3),
+('NoteType', 'Note', NULL, false, 4),
+('AccountStatusLabel', 'Lead', 'Lead (prospect)', true, 1),
+('AccountStatusLabel', 'Account', 'Active Account', false, 2),
+('AccountStatusLabel', 'Archived', 'Archived', false, 3);

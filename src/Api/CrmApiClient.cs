@@ -25,7 +25,7 @@ public class CrmApiClient : ICrmApiClient
     }
 
     public async Task<List<OrganizationAccount>> GetCompaniesAsync(bool includeArchived = false, CancellationToken ct = default)
-        => (await Get<List<OrganizationAccount>>($"api/companies?includeArchived={includeArchived}", ct))!;
+        => (await Get<List<OrganizationAccount>>(Query("api/companies", ("includeArchived", includeArchived)), ct))!;
 
     public Task<CompanyDetails> GetCompanyAsync(Guid id, CancellationToken ct = default)
         => GetCompanyDetails($"api/companies/{id}", ct);
@@ -34,22 +34,22 @@ public class CrmApiClient : ICrmApiClient
         => GetCompanyDetails($"api/companies/by-code/{Uri.EscapeDataString(orgCode)}", ct);
 
     public async Task<List<OpportunityRecord>> GetOpportunitiesAsync(Guid? companyID = null, bool includeArchivedParents = false, CancellationToken ct = default)
-        => (await Get<List<OpportunityRecord>>($"api/opportunities?companyID={companyID}&includeArchivedParents={includeArchivedParents}", ct))!;
+        => (await Get<List<OpportunityRecord>>(Query("api/opportunities", ("companyID", companyID), ("includeArchivedParents", includeArchivedParents)), ct))!;
 
     public async Task<OpportunityRecord> GetOpportunityAsync(Guid id, CancellationToken ct = default)
         => (await Get<OpportunityRecord>($"api/opportunities/{id}", ct))!;
 
     public async Task<List<Contact>> GetContactsAsync(string? orgCode = null, bool includeArchived = false, CancellationToken ct = default)
-        => (await Get<List<Contact>>($"api/contacts?orgCode={Uri.EscapeDataString(orgCode ?? "")}&includeArchived={includeArchived}", ct))!;
+        => (await Get<List<Contact>>(Query("api/contacts", ("orgCode", orgCode), ("includeArchived", includeArchived)), ct))!;
 
     public async Task<Contact> GetContactAsync(Guid id, CancellationToken ct = default)
         => (await Get<Contact>($"api/contacts/{id}", ct))!;
 
     public async Task<List<Campaign>> GetCampaignsAsync(bool activeOnly = false, CancellationToken ct = default)
-        => (await Get<List<Campaign>>($"api/campaigns?activeOnly={activeOnly}", ct))!;
+        => (await Get<List<Campaign>>(Query("api/campaigns", ("activeOnly", activeOnly)), ct))!;
 
     public async Task<List<SequenceInstance>> GetSequencesAsync(Guid? opportunityID = null, bool? active = null, CancellationToken ct = default)
-        => (await Get<List<SequenceInstance>>($"api/sequences?opportunityID={opportunityID}&active={active}", ct))!;
+        => (await Get<List<SequenceInstance>>(Query("api/sequences", ("opportunityID", opportunityID), ("active", active)), ct))!;
 
     /// <summary>
     /// The API answers a company's own fields with its contacts beside them, so the same body is
@@ -63,6 +63,12 @@ public class CrmApiClient : ICrmApiClient
         details.Company = json.Deserialize<OrganizationAccount>(JsonSerializerOptions.Web)!;
         return details;
     }
+
+    /// <summary>
+    /// A null filter is left out of the query, so the API does not apply it.
+    /// </summary>
+    private static string Query(string path, params (string Name, object? Value)[] filters)
+        => path + "?" + string.Join("&", filters.Where(f => f.Value != null).Select(f => f.Name + "=" + Uri.EscapeDataString(f.Value!.ToString()!)));
 
     private async Task<T?> Get<T>(string path, CancellationToken ct)
     {

@@ -13,32 +13,32 @@ public class ContactsTests : CrmTest
     public ContactsTests(CrmFixture fixture) : base(fixture) { }
 
     [Fact]
-    public void Contacts_search_as_you_type_and_filter_by_role()
+    public async Task Contacts_search_as_you_type_and_filter_by_role()
     {
         var cut = Render<Contacts>();
         cut.WaitForAssertion(() => Assert.Contains("5 contacts", cut.Markup));
         Assert.Equal("contact/" + Sam, Row(cut, "Sam").QuerySelector("a")!.GetAttribute("href"));
 
-        cut.Find("input").Input("  SHAH ");
+        await Input(cut.Find("input"), "  SHAH ");
         Assert.Contains("1 contacts", cut.Markup);
-        cut.Find("input").Input("acme logistics");
+        await Input(cut.Find("input"), "acme logistics");
         Assert.Contains("2 contacts", cut.Markup);
-        cut.Find("input").Input("");
-        cut.Find("select").Change("DecisionMaker");
+        await Input(cut.Find("input"), "");
+        await Change(cut.Find("select"), "DecisionMaker");
         Assert.Equal(new[] { "Priya Shah", "Dana Reyes" }.Order(), cut.FindAll("tbody strong").Select(s => s.TextContent).Order());
     }
 
     [Fact]
-    public void Contact_edit_saves_through_UpdateContact_and_reloads()
+    public async Task Contact_edit_saves_through_UpdateContact_and_reloads()
     {
         var cut = Render<ContactEdit>(p => p.Add(c => c.ContactID, Sam));
         cut.WaitForAssertion(() => Assert.Contains("Sam Ortiz", cut.Find("h4").TextContent));
         Assert.All(cut.FindAll("a").Where(a => a.TextContent.Contains("Company") || a.TextContent == "Cancel"),
             a => Assert.Equal("company/c0000000-0000-4000-8000-000000000001", a.GetAttribute("href")));
 
-        cut.FindAll("input")[1].Change("Ortiz-Vega");
-        cut.Find("input[type=checkbox]").Change(true);
-        cut.FindAll("button").Single(b => b.TextContent == "Save").Click();
+        await Change(cut.FindAll("input")[1], "Ortiz-Vega");
+        await Change(cut.Find("input[type=checkbox]"), true);
+        await Click(cut.FindAll("button").Single(b => b.TextContent == "Save"));
         cut.WaitForAssertion(() => Assert.Contains("Sam Ortiz-Vega", cut.Find("h4").TextContent));
         Assert.Contains("Contact saved", cut.Markup);
         var stored = Services.GetRequiredService<IEntityRepositoryCache<Contact, Guid>>().GetRepositoryForTenant("ARM").Result.GetByID(Guid.Parse(Sam)).Result!;

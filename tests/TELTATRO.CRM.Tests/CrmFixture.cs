@@ -1,8 +1,11 @@
 using Bunit;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
 using TELTATRO.CRM.Example;
+using TELTATRO.Data.Core.Repositories;
 using TELTATRO.StandIns.Server;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,6 +34,7 @@ public sealed class CrmFixture : IAsyncLifetime
         }
         DataSource = NpgsqlDataSource.Create(ConnectionString);
         await RunFile("stubs/stand-ins.sql");
+        await RunFile("TELTATRO.CRM.Infrastructure/schema.sql");
         _server = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--ConnectionStrings:Crm=" + ConnectionString });
         await _server.StartAsync();
         ServerUrl = _server.Urls.First();
@@ -45,11 +49,7 @@ public sealed class CrmFixture : IAsyncLifetime
     /// <summary>
     /// Back to the sample data alone.
     /// </summary>
-    public void Reset()
-    {
-        DataSource.CreateCommand("TRUNCATE stand_in_entities").ExecuteNonQuery();
-        RunFile("stubs/sample-data.sql").GetAwaiter().GetResult();
-    }
+    public void Reset() => RunFile("stubs/sample-data.sql").GetAwaiter().GetResult();
 
     public Task RunFile(string path) => DataSource.CreateCommand(File.ReadAllText(Path.Combine(Root, path))).ExecuteNonQueryAsync();
 
@@ -90,6 +90,17 @@ public abstract class CrmTest : BunitContext
         ExampleHost.AddServices(Services, fixture.Config());
     }
 
-    protected static AngleSharp.Dom.IElement Row<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent
+    // Each waits until the page has handled the event, the awaited work of its handler included.
+    protected static Task Click(AngleSharp.Dom.IElement e) => e.ClickAsync(new MouseEventArgs());
+    protected static Task Change(AngleSharp.Dom.IElement e, object value) => e.ChangeAsync(new ChangeEventArgs { Value = value });
+    protected static Task Input(AngleSharp.Dom.IElement e, string value) => e.InputAsync(new ChangeEventArgs { Value = value });
+
+    protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent
+        => cut.FindAll("button").First(b => b.TextContent.Trim() == text);
+
+    protected IEntityRepository<TEntity, Guid> Repo<TEntity>() where TEntity : TELTATRO.Data.Core.PersistableEntityMinimal
+        => Services.GetRequiredService<IEntityRepositoryCache<TEntity, Guid>>().GetRepositoryForTenant("ARM").Result;
+
+    protected static AngleSharp.Dom.IElement Row<T>(IRenderedComponent<T> cut, string text) where T : IComponent
         => cut.FindAll("tbody tr").Single(r => r.TextContent.Contains(text));
 }

@@ -10,26 +10,26 @@ public class CampaignsTests : CrmTest
     public CampaignsTests(CrmFixture fixture) : base(fixture) { }
 
     [Fact]
-    public void Lists_filters_creates_and_archives()
+    public async Task Lists_filters_creates_and_archives()
     {
         var cut = Render<Campaigns>();
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("tbody tr").Count));
         Assert.Contains("2026.3-EXPO", cut.FindAll("tbody tr")[0].TextContent);
         Assert.DoesNotContain("2025.4-REF", cut.Markup);
 
-        cut.FindAll("select").Last().Change("WarmNetwork");
+        await Change(cut.FindAll("select").Last(), "WarmNetwork");
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tbody tr")));
-        cut.FindAll("select").Last().Change("");
+        await Change(cut.FindAll("select").Last(), "");
 
-        cut.Find("button.btn-success").Click();
-        cut.FindAll("input")[0].Change(" 2026.4-cl-x ");
-        cut.FindAll("input")[1].Change("Winter push");
-        cut.FindAll("select")[0].Change("Manual");
-        cut.Find("button.w-100").Click();
+        await Click(cut.Find("button.btn-success"));
+        await Change(cut.FindAll("input")[0], " 2026.4-cl-x ");
+        await Change(cut.FindAll("input")[1], "Winter push");
+        await Change(cut.FindAll("select")[0], "Manual");
+        await Click(cut.Find("button.w-100"));
         cut.WaitForAssertion(() => Assert.Contains("2026.4-CL-X", cut.FindAll("tbody tr")[0].TextContent));
         Assert.Contains("Campaign ' 2026.4-cl-x ' created", cut.Markup);
 
-        Row(cut, "2026.4-CL-X").QuerySelector("button")!.Click();
+        await Click(Row(cut, "2026.4-CL-X").QuerySelector("button")!);
         cut.WaitForAssertion(() => Assert.Contains("Campaign archived", cut.Markup));
         Assert.DoesNotContain("2026.4-CL-X", cut.Find("tbody").TextContent);
         var stored = Services.GetRequiredService<IEntityRepositoryCache<Campaign, Guid>>().GetRepositoryForTenant("ARM").Result.GetAll().Result;
@@ -37,14 +37,14 @@ public class CampaignsTests : CrmTest
     }
 
     [Fact]
-    public void A_blank_name_creates_nothing()
+    public async Task A_blank_name_creates_nothing()
     {
         var cut = Render<Campaigns>();
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("tbody tr").Count));
-        cut.Find("button.btn-success").Click();
-        cut.FindAll("input")[0].Change("2026.9-X");
-        cut.FindAll("input")[1].Change("   ");
-        cut.Find("button.w-100").Click();
+        await Click(cut.Find("button.btn-success"));
+        await Change(cut.FindAll("input")[0], "2026.9-X");
+        await Change(cut.FindAll("input")[1], "   ");
+        await Click(cut.Find("button.w-100"));
         Assert.Equal(4, cut.FindAll("tbody tr").Count);
         Assert.DoesNotContain("created", cut.Markup);
     }
@@ -55,7 +55,7 @@ public class SequencesTests : CrmTest
     public SequencesTests(CrmFixture fixture) : base(fixture) { }
 
     [Fact]
-    public void Every_change_sends_its_command_and_the_row_shows_it()
+    public async Task Every_change_sends_its_command_and_the_row_shows_it()
     {
         var cut = Render<Sequences>();
         cut.WaitForAssertion(() => Assert.Equal(5, cut.FindAll("tbody tr").Count));
@@ -63,30 +63,30 @@ public class SequencesTests : CrmTest
         Assert.Contains("BRIGHT", first);
         Assert.Contains("Bright clinic scheduling", first);
 
-        Row(cut, "Acme fleet dispatch").QuerySelector("select")!.Change("demo");
+        await Change(Row(cut, "Acme fleet dispatch").QuerySelector("select")!, "demo");
         cut.WaitForAssertion(() => Assert.Contains("Sequence advanced (DemoComplete)", cut.Markup));
         Assert.Contains("2 / 5", Row(cut, "Acme fleet dispatch").TextContent);
 
-        Row(cut, "Warm follow-up").QuerySelector("select")!.Change("pause");
+        await Change(Row(cut, "Warm follow-up").QuerySelector("select")!, "pause");
         cut.WaitForAssertion(() => Assert.Contains("Sequence paused", cut.Markup));
         Assert.Contains("Paused", Row(cut, "Warm follow-up").TextContent);
         Assert.Equal(2, Row(cut, "Warm follow-up").QuerySelectorAll("option").Length - 1);
 
-        Row(cut, "Warm follow-up").QuerySelector("select")!.Change("resume");
+        await Change(Row(cut, "Warm follow-up").QuerySelector("select")!, "resume");
         cut.WaitForAssertion(() => Assert.Contains("Sequence resumed", cut.Markup));
         Assert.Contains("WaitingForReply", Row(cut, "Warm follow-up").TextContent);
 
-        Row(cut, "Proposal chase").QuerySelector("select")!.Change("cancel");
+        await Change(Row(cut, "Proposal chase").QuerySelector("select")!, "cancel");
         cut.WaitForAssertion(() => Assert.Contains("Sequence cancelled", cut.Markup));
         Assert.Equal(4, cut.FindAll("tbody tr").Count);
     }
 
     [Fact]
-    public void Advancing_the_last_step_completes_the_sequence()
+    public async Task Advancing_the_last_step_completes_the_sequence()
     {
         var cut = Render<Sequences>();
         cut.WaitForAssertion(() => Assert.Equal(5, cut.FindAll("tbody tr").Count));
-        Row(cut, "Coral line monitoring").QuerySelector("select")!.Change("reply");
+        await Change(Row(cut, "Coral line monitoring").QuerySelector("select")!, "reply");
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("tbody tr").Count));
         var seq = Services.GetRequiredService<IEntityRepositoryCache<SequenceInstance, Guid>>().GetRepositoryForTenant("ARM").Result
             .GetByID(Guid.Parse("f0000000-0000-4000-8000-000000000004")).Result!;
@@ -94,12 +94,12 @@ public class SequencesTests : CrmTest
     }
 
     [Fact]
-    public void A_sequence_gone_from_the_store_shows_the_error()
+    public async Task A_sequence_gone_from_the_store_shows_the_error()
     {
         var cut = Render<Sequences>();
         cut.WaitForAssertion(() => Assert.Equal(5, cut.FindAll("tbody tr").Count));
         Fixture.DataSource.CreateCommand("DELETE FROM stand_in_entities WHERE id = 'f0000000-0000-4000-8000-000000000001'").ExecuteNonQuery();
-        Row(cut, "Acme fleet dispatch").QuerySelector("select")!.Change("pause");
+        await Change(Row(cut, "Acme fleet dispatch").QuerySelector("select")!, "pause");
         cut.WaitForAssertion(() => Assert.Contains("alert-danger", cut.Markup));
         Assert.Contains("not found", cut.Find(".alert-danger").TextContent);
     }
@@ -110,7 +110,7 @@ public class LogsAndTimelineTests : CrmTest
     public LogsAndTimelineTests(CrmFixture fixture) : base(fixture) { }
 
     [Fact]
-    public void Logs_show_the_newest_20_of_the_filtered_rows()
+    public async Task Logs_show_the_newest_20_of_the_filtered_rows()
     {
         var repo = Services.GetRequiredService<IEntityRepositoryCache<SystemLog, Guid>>().GetRepositoryForTenant("ARM").Result;
         for (var i = 0; i < 25; i++)
@@ -120,9 +120,9 @@ public class LogsAndTimelineTests : CrmTest
         cut.WaitForAssertion(() => Assert.Contains("20 entries", cut.Markup));
         Assert.Contains("next_actions", cut.FindAll(".b3-card")[0].TextContent);
 
-        cut.FindAll("select")[0].Change("follow_up_check");
+        await Change(cut.FindAll("select")[0], "follow_up_check");
         cut.WaitForAssertion(() => Assert.Contains("2 entries", cut.Markup));
-        cut.FindAll("select")[1].Change("error");
+        await Change(cut.FindAll("select")[1], "error");
         cut.WaitForAssertion(() => Assert.Contains("1 entries", cut.Markup));
         Assert.Contains("mail server timed out", cut.Find("pre").TextContent);
     }
