@@ -43,6 +43,8 @@ fi
 dotnet build -v q -nologo
 trap 'kill 0' EXIT
 STANDINS=http://127.0.0.1:5081
+# The cron-jobs page and the cron stand-in read these from the environment.
+export CRON_SERVICE_URL=$STANDINS AGENTS_API_KEY=local-example-key
 dotnet run --no-build --project stubs/TELTATRO.StandIns.Server -- --urls $STANDINS "--ConnectionStrings:Crm=$DB" &
 dotnet run --no-build --project example -- --urls http://127.0.0.1:5080 "--ConnectionStrings:Crm=$DB" \
     --StandIns:ServerUrl=$STANDINS --CrmApi:BaseUrl=$STANDINS --CrmDeepLinkBaseUrl=http://127.0.0.1:5080 &

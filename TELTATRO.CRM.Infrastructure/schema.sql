@@ -9,3 +9,8 @@ CREATE TABLE IF NOT EXISTS defined_list_items (
     defined_list_sort        integer     NOT NULL DEFAULT 0,
     date_updated             timestamptz NOT NULL DEFAULT now()
 );
+
+CREATE TABLE IF NOT EXISTS scheduling_preferences (
+    user_name  text PRIMARY KEY,
+    time_zone  text
+);

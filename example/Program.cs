@@ -1,9 +1,11 @@
+using Microsoft.AspNetCore.Components.Authorization;
 using Npgsql;
 using TELTATRO.CQRS.Core.CQRS;
 using TELTATRO.CRM.Example.Components;
 using TELTATRO.CRM.Infrastructure.DataAccess;
 using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.Data.Core.Repositories;
+using TELTATRO.StandIns.SignIn;
 
 namespace TELTATRO.CRM.Example;
 
@@ -29,13 +31,17 @@ public static class ExampleHost
 
     /// <summary>
     /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
-    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions).
+    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), SignIn:UserName (the
+    /// sign-in stand-in). The cron-jobs page reads CRON_SERVICE_URL and AGENTS_API_KEY from the
+    /// environment.
     /// </summary>
     public static void AddServices(IServiceCollection services, IConfiguration config)
     {
         services.AddSingleton(_ => NpgsqlDataSource.Create(config.GetConnectionString("Crm")!));
         services.AddSingleton(typeof(IEntityRepositoryCache<,>), typeof(EntityRepositoryCache<,>));
         services.AddSingleton<DefinedListRepository>();
+        services.AddScoped<AuthenticationStateProvider>(_ => new SettingsUserAuthenticationStateProvider(config));
+        services.AddScoped<SchedulingPreferencesRepository>();
         services.AddCrmApiClient(o => config.GetSection("CrmApi").Bind(o));
         services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
     }

@@ -1,5 +1,5 @@
 -- Sample data for the example and the tests (tenant ARM); it replaces whatever the tables hold.
-TRUNCATE stand_in_entities, defined_list_items RESTART IDENTITY;
+TRUNCATE stand_in_entities, defined_list_items, scheduling_preferences RESTART IDENTITY;
 
 INSERT INTO stand_in_entities (tenant, entity_type, id, data) VALUES
 ('ARM', 'OrganizationAccount', 'c0000000-0000-4000-8000-000000000001', '{"_id": "c0000000-0000-4000-8000-000000000001", "OrgCode": "ACME", "OrgName": "Acme Logistics", "OrgPhone": "512-555-0100", "OrgWebsite": "https://acme.example", "IndustryVertical": "Logistics", "City": "Austin", "State": "TX", "AccountStatus": "Lead", "CampaignCode": "2026.1-LR-TX", "Recommendation": "Yes", "LeadNotes": "Met at the expo; runs 40 trucks.", "WorkstreamScore": 7, "B380Score": 6, "EmployeeCountEstimate": 120}'),
@@ -63,3 +63,6 @@ INSERT INTO defined_list_items (defined_list_type, defined_list_value, defined_l
 ('AccountStatusLabel', 'Lead', 'Lead (prospect)', true, 1),
 ('AccountStatusLabel', 'Account', 'Active Account', false, 2),
 ('AccountStatusLabel', 'Archived', 'Archived', false, 3);
+
+-- The example's signed-in user (SignIn:UserName); Arizona keeps MST all year.
+INSERT INTO scheduling_preferences (user_name, time_zone) VALUES ('jdoe', 'America/Phoenix');

@@ -11,7 +11,8 @@ public static class StandInServer
     public static void Main(string[] args) => Build(args).Run();
 
     /// <summary>
-    /// The server with every route; settings: ConnectionStrings:Crm.
+    /// The server with every route; settings: ConnectionStrings:Crm, AGENTS_API_KEY (when set, the
+    /// cron routes want it in X-API-Key).
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -29,6 +30,7 @@ public static class StandInServer
             return error == null ? Results.Ok() : Results.NotFound(error);
         });
         CrmApi.Map(app);
+        CronService.Map(app);
         return app;
     }
 }

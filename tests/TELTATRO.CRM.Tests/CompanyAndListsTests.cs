@@ -57,10 +57,10 @@ public class CompanyDetailTests : CrmTest
     public async Task Shows_the_company_and_applies_each_action()
     {
         var cut = Render<CompanyDetail>(p => p.Add(c => c.CompanyID, Acme));
-        cut.WaitForAssertion(() => Assert.Contains("Q1 Lee Research Texas", cut.Markup));
+        cut.WaitForAssertion(() => Assert.Contains("Company created: Acme Logistics", cut.Markup));
+        Assert.Contains("Q1 Lee Research Texas", cut.Markup);
         Assert.Contains("Lead (prospect)", cut.Markup);
         Assert.Contains("Contacts (2)", cut.Markup);
-        Assert.Contains("Company created: Acme Logistics", cut.Markup);
 
         await Click(Button(cut, "Qualify Lead"));
         await Change(cut.FindAll("select")[0], "9");

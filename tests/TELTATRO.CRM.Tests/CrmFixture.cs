@@ -22,6 +22,7 @@ public sealed class CrmFixture : IAsyncLifetime
     private static readonly string Server = Environment.GetEnvironmentVariable("CRM_TEST_PG") ?? "Host=127.0.0.1;Port=55432;Username=postgres";
     public string ConnectionString { get; } = Server + ";Database=crm_test";
     public string ServerUrl { get; private set; } = "";
+    public const string ApiKey = "test-key";
     public NpgsqlDataSource DataSource { get; private set; } = null!;
     private WebApplication _server = null!;
 
@@ -35,9 +36,12 @@ public sealed class CrmFixture : IAsyncLifetime
         DataSource = NpgsqlDataSource.Create(ConnectionString);
         await RunFile("stubs/stand-ins.sql");
         await RunFile("TELTATRO.CRM.Infrastructure/schema.sql");
-        _server = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--ConnectionStrings:Crm=" + ConnectionString });
+        _server = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--ConnectionStrings:Crm=" + ConnectionString, "--AGENTS_API_KEY=" + ApiKey });
         await _server.StartAsync();
         ServerUrl = _server.Urls.First();
+        // What the cron-jobs page reads, as the start command sets it for the example.
+        Environment.SetEnvironmentVariable("CRON_SERVICE_URL", ServerUrl);
+        Environment.SetEnvironmentVariable("AGENTS_API_KEY", ApiKey);
     }
 
     public async Task DisposeAsync()
@@ -59,6 +63,7 @@ public sealed class CrmFixture : IAsyncLifetime
             ["ConnectionStrings:Crm"] = ConnectionString,
             ["StandIns:ServerUrl"] = ServerUrl,
             ["CrmApi:BaseUrl"] = ServerUrl,
+            ["SignIn:UserName"] = "jdoe",
         })
         .AddInMemoryCollection(more ?? new())
         .Build();
