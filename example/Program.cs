@@ -31,7 +31,7 @@ public static class ExampleHost
 
     /// <summary>
     /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
-    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), SignIn:UserName (the
+    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), NoteStream:BaseUrl, SignIn:UserName (the
     /// sign-in stand-in). The cron-jobs page reads CRON_SERVICE_URL and AGENTS_API_KEY from the
     /// environment.
     /// </summary>
@@ -43,6 +43,7 @@ public static class ExampleHost
         services.AddScoped<AuthenticationStateProvider>(_ => new SettingsUserAuthenticationStateProvider(config));
         services.AddScoped<SchedulingPreferencesRepository>();
         services.AddCrmApiClient(o => config.GetSection("CrmApi").Bind(o));
+        services.AddHttpClient("NoteStreamDirectClient", http => http.BaseAddress = new Uri(config["NoteStream:BaseUrl"]!.TrimEnd('/') + "/"));
         services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
     }
 }

@@ -31,6 +31,7 @@ public static class StandInServer
         });
         CrmApi.Map(app);
         CronService.Map(app);
+        NoteStreamService.Map(app);
         return app;
     }
 }

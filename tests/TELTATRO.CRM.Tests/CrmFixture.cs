@@ -63,6 +63,7 @@ public sealed class CrmFixture : IAsyncLifetime
             ["ConnectionStrings:Crm"] = ConnectionString,
             ["StandIns:ServerUrl"] = ServerUrl,
             ["CrmApi:BaseUrl"] = ServerUrl,
+            ["NoteStream:BaseUrl"] = ServerUrl,
             ["SignIn:UserName"] = "jdoe",
         })
         .AddInMemoryCollection(more ?? new())
