@@ -47,6 +47,6 @@ STANDINS=http://127.0.0.1:5081
 export CRON_SERVICE_URL=$STANDINS AGENTS_API_KEY=local-example-key
 dotnet run --no-build --project stubs/TELTATRO.StandIns.Server -- --urls $STANDINS "--ConnectionStrings:Crm=$DB" &
 dotnet run --no-build --project example -- --urls http://127.0.0.1:5080 "--ConnectionStrings:Crm=$DB" \
-    --StandIns:ServerUrl=$STANDINS --CrmApi:BaseUrl=$STANDINS --NoteStream:BaseUrl=$STANDINS --CrmDeepLinkBaseUrl=http://127.0.0.1:5080 &
+    --StandIns:ServerUrl=$STANDINS --CrmApi:BaseUrl=$STANDINS --NoteStream:BaseUrl=$STANDINS --Agents:BaseUrl=$STANDINS --CrmDeepLinkBaseUrl=http://127.0.0.1:5080 &
 echo "Open http://127.0.0.1:5080/campaigns"
 wait

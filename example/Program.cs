@@ -2,7 +2,9 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Npgsql;
 using TELTATRO.CQRS.Core.CQRS;
 using TELTATRO.CRM.Example.Components;
+using TELTATRO.Agents.Client;
 using TELTATRO.CRM.Infrastructure.DataAccess;
+using TELTATRO.CRM.Infrastructure.Voice;
 using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.Data.Core.Repositories;
 using TELTATRO.StandIns.SignIn;
@@ -31,7 +33,7 @@ public static class ExampleHost
 
     /// <summary>
     /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
-    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), NoteStream:BaseUrl, SignIn:UserName (the
+    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), NoteStream:BaseUrl, Agents:BaseUrl, SignIn:UserName (the
     /// sign-in stand-in). The cron-jobs page reads CRON_SERVICE_URL and AGENTS_API_KEY from the
     /// environment.
     /// </summary>
@@ -43,6 +45,13 @@ public static class ExampleHost
         services.AddScoped<AuthenticationStateProvider>(_ => new SettingsUserAuthenticationStateProvider(config));
         services.AddScoped<SchedulingPreferencesRepository>();
         services.AddCrmApiClient(o => config.GetSection("CrmApi").Bind(o));
+        services.AddSingleton<VoiceProfileRepository>();
+        services.AddSingleton<VoiceProfileAmendmentCommands>();
+        services.AddSingleton<IChatMarkdownRenderer, ChatMarkdownRenderer>();
+        var agents = new Uri(config["Agents:BaseUrl"]!.TrimEnd('/') + "/");
+        services.AddHttpClient<VoiceRewriteRunner>(http => http.BaseAddress = agents);
+        services.AddHttpClient<VoiceCoachRunner>(http => http.BaseAddress = agents);
+        services.AddHttpClient<VoiceUpdateReviewRunner>(http => http.BaseAddress = agents);
         services.AddHttpClient("NoteStreamDirectClient", http => http.BaseAddress = new Uri(config["NoteStream:BaseUrl"]!.TrimEnd('/') + "/"));
         services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
     }

@@ -1,5 +1,5 @@
 -- Sample data for the example and the tests (tenant ARM); it replaces whatever the tables hold.
-TRUNCATE stand_in_entities, defined_list_items, scheduling_preferences RESTART IDENTITY;
+TRUNCATE stand_in_entities, defined_list_items, scheduling_preferences, voice_profiles, voice_refinements, voice_profile_updates RESTART IDENTITY;
 
 INSERT INTO stand_in_entities (tenant, entity_type, id, data) VALUES
 ('ARM', 'OrganizationAccount', 'c0000000-0000-4000-8000-000000000001', '{"_id": "c0000000-0000-4000-8000-000000000001", "OrgCode": "ACME", "OrgName": "Acme Logistics", "OrgPhone": "512-555-0100", "OrgWebsite": "https://acme.example", "IndustryVertical": "Logistics", "City": "Austin", "State": "TX", "AccountStatus": "Lead", "CampaignCode": "2026.1-LR-TX", "Recommendation": "Yes", "LeadNotes": "Met at the expo; runs 40 trucks.", "WorkstreamScore": 7, "B380Score": 6, "EmployeeCountEstimate": 120}'),
@@ -66,3 +66,75 @@ INSERT INTO defined_list_items (defined_list_type, defined_list_value, defined_l
 
 -- The example's signed-in user (SignIn:UserName); Arizona keeps MST all year.
 INSERT INTO scheduling_preferences (user_name, time_zone) VALUES ('jdoe', 'America/Phoenix');
+
+-- Two voice profiles (Jordan is the page's default), with refinements in each state and one applied update.
+INSERT INTO voice_profiles (owner_name, content, version, updated_at, last_analyzed_at, core_patterns, anti_patterns, style_rules) VALUES
+('Jordan', '# Jordan''s Content Voice
+
+## Tone
+Plain, warm and direct. Write the way Jordan talks on a call: short sentences, one idea each.
+
+## Openings
+Start with the reason for writing. No small talk in the first line.
+
+<!-- REFINED: 2026-11-20 -->
+**[Learned 2026-11-20]** Name the customer''s own words from the last call in the first sentence.
+
+## Sign-offs
+End with one clear next step and a first name. No "Best regards".', 4, '2026-12-01 10:00:00+00', '2026-11-30 08:00:00+00', '[
+  {
+    "id": "short_sentences",
+    "name": "Short sentences",
+    "description": "One idea per sentence; split anything over twenty words."
+  },
+  {
+    "id": "reason_first",
+    "name": "Reason first",
+    "description": "The first sentence says why you are writing."
+  }
+]', '[
+  {
+    "id": "anti_1",
+    "rule": "Never open an email with \"I hope this finds you well\"."
+  },
+  {
+    "id": "anti_2",
+    "rule": "Never use \"circle back\" or \"touch base\"."
+  }
+]', '[
+  {
+    "id": "style_1",
+    "rule": "Use the customer''s first name once, at the start."
+  },
+  {
+    "id": "style_2",
+    "rule": "Keep emails under 120 words."
+  }
+]'),
+('Casey', '# Casey''s Content Voice
+
+## Tone
+Upbeat and precise. Numbers before adjectives.', 1, '2026-11-15 10:00:00+00', NULL, '[
+  {
+    "id": "numbers_first",
+    "name": "Numbers first",
+    "description": "Lead with the figure, then explain it."
+  }
+]', '[
+  {
+    "id": "anti_1",
+    "rule": "Never use \"synergy\"."
+  }
+]', '[
+  {
+    "id": "style_1",
+    "rule": "Always end with a question."
+  }
+]');
+INSERT INTO voice_refinements (profile_id, status, source, proposed_change, confidence, evidence, created_at, resolved_at) VALUES
+(1, 'Pending', 'sent_email', 'Ask one question per email, at the end.', 0.82, 'Seen in 9 of 12 sent emails this month.', '2026-12-10 09:00:00+00', NULL),
+(1, 'Pending', 'correction', 'Say "thanks" rather than "thank you so much".', 0.45, 'You changed it in 3 drafts.', '2026-12-11 09:00:00+00', NULL),
+(1, 'Applied', 'draft_edit', 'Name the customer''s own words from the last call in the first sentence.', 0.74, 'Your edits to 4 drafts.', '2026-11-19 09:00:00+00', '2026-11-20 12:00:00+00'),
+(1, 'Expired', 'sent_email', 'Use bullet lists for pricing.', 0.31, 'Seen in 2 emails.', '2026-10-01 09:00:00+00', '2026-10-31 09:00:00+00');
+INSERT INTO voice_profile_updates (profile_id, source, status, summary, detail, created_at) VALUES
+(1, 'manual', 'Applied', 'Adds a style rule.', 'Always keep emails under 120 words.', '2026-11-25 15:00:00+00');

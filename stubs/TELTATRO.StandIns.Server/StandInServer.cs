@@ -32,6 +32,7 @@ public static class StandInServer
         CrmApi.Map(app);
         CronService.Map(app);
         NoteStreamService.Map(app);
+        AgentsService.Map(app);
         return app;
     }
 }

@@ -64,6 +64,7 @@ public sealed class CrmFixture : IAsyncLifetime
             ["StandIns:ServerUrl"] = ServerUrl,
             ["CrmApi:BaseUrl"] = ServerUrl,
             ["NoteStream:BaseUrl"] = ServerUrl,
+            ["Agents:BaseUrl"] = ServerUrl,
             ["SignIn:UserName"] = "jdoe",
         })
         .AddInMemoryCollection(more ?? new())
