@@ -2,7 +2,6 @@ using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.CRM.UI.Components.Embed;
 using TELTATRO.CRM.UI.Components.Pages;
-using TELTATRO.Data.Core.Repositories;
 
 namespace TELTATRO.CRM.Tests;
 
@@ -41,7 +40,7 @@ public class ContactsTests : CrmTest
         await Click(cut.FindAll("button").Single(b => b.TextContent == "Save"));
         cut.WaitForAssertion(() => Assert.Contains("Sam Ortiz-Vega", cut.Find("h4").TextContent));
         Assert.Contains("Contact saved", cut.Markup);
-        var stored = Services.GetRequiredService<IEntityRepositoryCache<Contact, Guid>>().GetRepositoryForTenant("ARM").Result.GetByID(Guid.Parse(Sam)).Result!;
+        var stored = (await Repo<Contact>().GetByID(Guid.Parse(Sam)))!;
         Assert.Equal(("Ortiz-Vega", "DecisionMaker"), (stored.LastName, stored.ContactStatus));
     }
 

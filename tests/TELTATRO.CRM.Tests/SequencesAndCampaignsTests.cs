@@ -1,7 +1,6 @@
 using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components;
 using TELTATRO.CRM.UI.Components.Pages;
-using TELTATRO.Data.Core.Repositories;
 
 namespace TELTATRO.CRM.Tests;
 
@@ -32,7 +31,7 @@ public class CampaignsTests : CrmTest
         await Click(Row(cut, "2026.4-CL-X").QuerySelector("button")!);
         cut.WaitForAssertion(() => Assert.Contains("Campaign archived", cut.Markup));
         Assert.DoesNotContain("2026.4-CL-X", cut.Find("tbody").TextContent);
-        var stored = Services.GetRequiredService<IEntityRepositoryCache<Campaign, Guid>>().GetRepositoryForTenant("ARM").Result.GetAll().Result;
+        var stored = await Repo<Campaign>().GetAll();
         Assert.False(stored.Single(c => c.Code == "2026.4-CL-X").IsActive);
     }
 
@@ -88,8 +87,7 @@ public class SequencesTests : CrmTest
         cut.WaitForAssertion(() => Assert.Equal(5, cut.FindAll("tbody tr").Count));
         await Change(Row(cut, "Coral line monitoring").QuerySelector("select")!, "reply");
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("tbody tr").Count));
-        var seq = Services.GetRequiredService<IEntityRepositoryCache<SequenceInstance, Guid>>().GetRepositoryForTenant("ARM").Result
-            .GetByID(Guid.Parse("f0000000-0000-4000-8000-000000000004")).Result!;
+        var seq = (await Repo<SequenceInstance>().GetByID(Guid.Parse("f0000000-0000-4000-8000-000000000004")))!;
         Assert.Equal(("Completed", false), (seq.StepStatus, seq.IsActive));
     }
 
@@ -112,9 +110,9 @@ public class LogsAndTimelineTests : CrmTest
     [Fact]
     public async Task Logs_show_the_newest_20_of_the_filtered_rows()
     {
-        var repo = Services.GetRequiredService<IEntityRepositoryCache<SystemLog, Guid>>().GetRepositoryForTenant("ARM").Result;
+        var repo = Repo<SystemLog>();
         for (var i = 0; i < 25; i++)
-            repo.Create(new SystemLog { _id = Guid.NewGuid(), JobName = "daily_digest", Status = "success", CreatedAt = new DateTime(2026, 1, 1).AddHours(i) }).Wait();
+            await repo.Create(new SystemLog { _id = Guid.NewGuid(), JobName = "daily_digest", Status = "success", CreatedAt = new DateTime(2026, 1, 1).AddHours(i) });
 
         var cut = Render<Logs>();
         cut.WaitForAssertion(() => Assert.Contains("20 entries", cut.Markup));
