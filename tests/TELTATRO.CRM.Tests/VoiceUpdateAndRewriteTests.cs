@@ -16,7 +16,7 @@ public class VoiceSubmitUpdateTests : VoiceTest
     {
         var cut = RenderVoice();
         await Tab(cut, "Submit Update");
-        Assert.Contains("Voice Agent 1.0", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("Voice Agent 1.0", cut.Markup));
         await Input(UpdateBox(cut), "Never say \"just checking in\".");
         await Click(Button(cut, "Check and apply"));
         Assert.Contains("Added to Jordan's voice profile (now version 5). Adds an anti-pattern.", cut.Markup);
