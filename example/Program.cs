@@ -32,10 +32,10 @@ public static class ExampleHost
     }
 
     /// <summary>
-    /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm and
-    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), NoteStream:BaseUrl, Agents:BaseUrl, SignIn:UserName (the
-    /// sign-in stand-in). The cron-jobs page reads CRON_SERVICE_URL and AGENTS_API_KEY from the
-    /// environment.
+    /// What the library's pages need; the tests call it too. Settings: ConnectionStrings:Crm,
+    /// StandIns:ServerUrl (the stand-in server), CrmApi (CrmApiClientOptions), NoteStream:BaseUrl,
+    /// Agents:BaseUrl and SignIn:UserName (the sign-in stand-in). The cron-jobs page reads
+    /// CRON_SERVICE_URL and AGENTS_API_KEY from the environment.
     /// </summary>
     public static void AddServices(IServiceCollection services, IConfiguration config)
     {
@@ -48,11 +48,12 @@ public static class ExampleHost
         services.AddSingleton<VoiceProfileRepository>();
         services.AddSingleton<VoiceProfileAmendmentCommands>();
         services.AddSingleton<IChatMarkdownRenderer, ChatMarkdownRenderer>();
-        var agents = new Uri(config["Agents:BaseUrl"]!.TrimEnd('/') + "/");
+        Uri BaseUrl(string key) => new(config[key]!.TrimEnd('/') + "/");
+        var agents = BaseUrl("Agents:BaseUrl");
         services.AddHttpClient<VoiceRewriteRunner>(http => http.BaseAddress = agents);
         services.AddHttpClient<VoiceCoachRunner>(http => http.BaseAddress = agents);
         services.AddHttpClient<VoiceUpdateReviewRunner>(http => http.BaseAddress = agents);
-        services.AddHttpClient("NoteStreamDirectClient", http => http.BaseAddress = new Uri(config["NoteStream:BaseUrl"]!.TrimEnd('/') + "/"));
-        services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = new Uri(config["StandIns:ServerUrl"]!.TrimEnd('/') + "/"));
+        services.AddHttpClient("NoteStreamDirectClient", http => http.BaseAddress = BaseUrl("NoteStream:BaseUrl"));
+        services.AddHttpClient<IMessageDispatcher, HttpMessageDispatcher>(http => http.BaseAddress = BaseUrl("StandIns:ServerUrl"));
     }
 }
