@@ -128,7 +128,10 @@ public static partial class VoicePatternCatalog
 
     private static string HeadingText(string headingLine) => headingLine.Trim().TrimStart('#').Trim();
 
-    private static string Text(JsonElement item, string name)
+    /// <summary>
+    /// A string field of a list item; "" when it has none.
+    /// </summary>
+    internal static string Text(JsonElement item, string name)
         => item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
 
     private static string Slug(string text)

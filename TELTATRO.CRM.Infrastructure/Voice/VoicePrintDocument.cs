@@ -15,7 +15,7 @@ public static class VoicePrintDocument
         sb.Append(profile.Content.Trim()).Append("\n\n");
         sb.Append("## Core patterns (do this)\n\n");
         foreach (var p in VoicePatternCatalog.Items(profile.CorePatterns))
-            sb.Append($"- **{Field(p, "name")}**: {Field(p, "description")}\n");
+            sb.Append($"- **{VoicePatternCatalog.Text(p, "name")}**: {VoicePatternCatalog.Text(p, "description")}\n");
         AppendRules(sb, "Anti-patterns (never do this)", profile.AntiPatterns);
         AppendRules(sb, "Style rules", profile.StyleRules);
         return sb.ToString();
@@ -34,9 +34,6 @@ public static class VoicePrintDocument
     {
         sb.Append($"\n## {title}\n\n");
         foreach (var r in VoicePatternCatalog.Items(json))
-            sb.Append($"- {Field(r, "rule")}\n");
+            sb.Append($"- {VoicePatternCatalog.Text(r, "rule")}\n");
     }
-
-    private static string Field(System.Text.Json.JsonElement item, string name)
-        => item.TryGetProperty(name, out var v) ? v.GetString() ?? "" : "";
 }
