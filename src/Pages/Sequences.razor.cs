@@ -96,6 +96,7 @@ public class Sequences : ComponentBase
             // Sequence numbers must stay fixed per source position, not per row, because the
             // renderer diffs by them; every row reuses 38–100.
             builder.OpenElement(38, "tr");
+            builder.SetKey(seq);
 
             builder.OpenElement(39, "td");
             builder.OpenElement(40, "strong");

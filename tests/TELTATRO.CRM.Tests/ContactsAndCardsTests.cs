@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components.Api;
 using TELTATRO.CRM.UI.Components.Embed;
@@ -68,6 +69,10 @@ public class MiniCardTests : CrmTest
         opp.WaitForAssertion(() => Assert.Contains("Bright billing cleanup", opp.Markup));
         Assert.Contains("BRIGHT", opp.Markup);
         Assert.Contains("http://crm.test/opportunity/e0000000-0000-4000-8000-000000000003", opp.Markup);
+
+        // Every card class the two use has a rule in the library's stylesheet.
+        var css = File.ReadAllText(Path.Combine(CrmFixture.Root, "src/wwwroot/miniCard.css"));
+        Assert.All(Regex.Matches(company.Markup + opp.Markup, @"crm-mini-card[\w-]*").Select(m => m.Value).Distinct(), c => Assert.Contains("." + c + " ", css));
     }
 
     [Fact]

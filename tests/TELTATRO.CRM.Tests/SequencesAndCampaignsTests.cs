@@ -1,3 +1,5 @@
+using System.Reflection;
+using Microsoft.AspNetCore.Components.RenderTree;
 using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components;
 using TELTATRO.CRM.UI.Components.Pages;
@@ -62,9 +64,13 @@ public class SequencesTests : CrmTest
         Assert.Contains("BRIGHT", first);
         Assert.Contains("Bright clinic scheduling", first);
 
+        var keys = RowKeys(cut);
         await Change(Row(cut, "Acme fleet dispatch").QuerySelector("select")!, "demo");
         cut.WaitForAssertion(() => Assert.Contains("Sequence advanced (DemoComplete)", cut.Markup));
         Assert.Contains("2 / 5", Row(cut, "Acme fleet dispatch").TextContent);
+        // Each row is keyed by the sequence just loaded, so the browser draws every row anew and
+        // each box reads "Change To..." again.
+        Assert.All(RowKeys(cut), k => Assert.DoesNotContain(k, keys));
 
         await Change(Row(cut, "Warm follow-up").QuerySelector("select")!, "pause");
         cut.WaitForAssertion(() => Assert.Contains("Sequence paused", cut.Markup));
@@ -78,6 +84,14 @@ public class SequencesTests : CrmTest
         await Change(Row(cut, "Proposal chase").QuerySelector("select")!, "cancel");
         cut.WaitForAssertion(() => Assert.Contains("Sequence cancelled", cut.Markup));
         Assert.Equal(4, cut.FindAll("tbody tr").Count);
+    }
+
+    private List<object?> RowKeys(IRenderedComponent<Sequences> cut)
+    {
+        var frames = (ArrayRange<RenderTreeFrame>)typeof(Renderer)
+            .GetMethod("GetCurrentRenderTreeFrames", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Renderer, new object[] { cut.ComponentId })!;
+        return frames.Array.Take(frames.Count).Where(f => f.FrameType == RenderTreeFrameType.Element && f.ElementName == "tr" && f.Sequence == 38)
+            .Select(f => f.ElementKey).ToList();
     }
 
     [Fact]

@@ -97,6 +97,13 @@ public class VoicePageTests : VoiceTest
         Assert.Contains("Not saved: the profile changed since you started editing (now version 6).", cut.Markup);
         Assert.Equal("Mine", cut.Find("textarea").GetAttribute("value") ?? cut.Find("textarea").TextContent);
         Assert.Equal("Theirs", (await VoiceRepo.GetByIdAsync(1))!.Content);
+
+        await Click(Button(cut, "Cancel"));
+        Assert.Contains("Theirs", cut.Find(".voice-content").TextContent);
+        await Click(Button(cut, "Edit"));
+        await Change(cut.Find("textarea"), "Mine");
+        await Click(Button(cut, "Save"));
+        Assert.Contains("Voice profile updated to version 7.", cut.Markup);
     }
 
     [Fact]
@@ -116,10 +123,17 @@ public class VoicePageTests : VoiceTest
         Assert.DoesNotContain("anti_1", saved.AntiPatterns);
         Assert.Equal(5, saved.Version);
 
+        await VoiceRepo.UpdateContentAsync(1, "Theirs", 5);
         await Click(cut.Find("#voice-rule-styleRules-style_1 button.text-danger"));
+        await Click(Button(cut, "Save All Changes"));
+        Assert.Contains("Not saved: the profile changed since this page loaded it", cut.Markup);
         await Click(Button(cut, "Revert"));
         Assert.NotNull(cut.Find("#voice-rule-styleRules-style_1"));
         Assert.Contains("Click any field to edit inline", cut.Markup);
+        await Click(cut.Find("#voice-rule-styleRules-style_1 button.text-danger"));
+        await Click(Button(cut, "Save All Changes"));
+        Assert.Contains("Patterns and rules saved.", cut.Markup);
+        Assert.Equal(7, (await VoiceRepo.GetByIdAsync(1))!.Version);
     }
 
     [Fact]

@@ -31,6 +31,7 @@ public class VoiceSubmitUpdateTests : VoiceTest
     {
         var cut = RenderVoice();
         await Tab(cut, "Submit Update");
+        cut.WaitForAssertion(() => Assert.Contains("Voice Agent 1.0", cut.Markup));
         await Input(UpdateBox(cut), "Always open with \"I hope this finds you well\".");
         await Click(Button(cut, "Check and apply"));
         Assert.Equal("Never open an email with \"I hope this finds you well\".", cut.Find("blockquote").TextContent);
