@@ -39,6 +39,11 @@ if [ ! -f example/wwwroot/lib/bootstrap/css/bootstrap.min.css ]; then
     npm install --silent --no-save --prefix "$PGROOT/npm" bootstrap@5
     mkdir -p example/wwwroot/lib && cp -r "$PGROOT/npm/node_modules/bootstrap/dist" example/wwwroot/lib/bootstrap
 fi
+# The pages draw their icons with Open Iconic's font (class "oi").
+if [ ! -f example/wwwroot/lib/open-iconic/font/css/open-iconic-bootstrap.min.css ]; then
+    npm install --silent --no-save --prefix "$PGROOT/npm" open-iconic@1.1.1
+    mkdir -p example/wwwroot/lib/open-iconic && cp -r "$PGROOT/npm/node_modules/open-iconic/font" example/wwwroot/lib/open-iconic/font
+fi
 
 dotnet build -v q -nologo
 trap 'kill 0' EXIT
@@ -48,5 +53,5 @@ export CRON_SERVICE_URL=$STANDINS AGENTS_API_KEY=local-example-key
 dotnet run --no-build --project stubs/TELTATRO.StandIns.Server -- --urls $STANDINS "--ConnectionStrings:Crm=$DB" &
 dotnet run --no-build --project example -- --urls http://127.0.0.1:5080 "--ConnectionStrings:Crm=$DB" \
     --StandIns:ServerUrl=$STANDINS --CrmApi:BaseUrl=$STANDINS --NoteStream:BaseUrl=$STANDINS --Agents:BaseUrl=$STANDINS --CrmDeepLinkBaseUrl=http://127.0.0.1:5080 &
-echo "Open http://127.0.0.1:5080/campaigns"
+echo "Open http://127.0.0.1:5080/"
 wait
