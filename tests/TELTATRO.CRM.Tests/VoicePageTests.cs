@@ -124,12 +124,14 @@ public class VoicePageTests : VoiceTest
         Assert.Equal(5, saved.Version);
 
         await VoiceRepo.UpdateContentAsync(1, "Theirs", 5);
+        await Change(cut.Find("#voice-rule-styleRules-style_2 textarea"), "Edited");
         await Click(cut.Find("#voice-rule-styleRules-style_1 button.text-danger"));
         await Click(Button(cut, "Save All Changes"));
         Assert.Contains("Not saved: the profile changed since this page loaded it", cut.Markup);
         await Click(Button(cut, "Revert"));
         Assert.NotNull(cut.Find("#voice-rule-styleRules-style_1"));
         Assert.Contains("Click any field to edit inline", cut.Markup);
+        Assert.Equal("Keep emails under 120 words.", cut.Find("#voice-rule-styleRules-style_2 textarea").GetAttribute("value"));
         await Click(cut.Find("#voice-rule-styleRules-style_1 button.text-danger"));
         await Click(Button(cut, "Save All Changes"));
         Assert.Contains("Patterns and rules saved.", cut.Markup);
