@@ -254,7 +254,8 @@ namespace TELTATRO.CRM.UI.Components
             using var ms = new MemoryStream();
             // OpenReadStream defaults to a 500 KB limit, so the same 8 MB cap is passed here to
             // match the size check above; a file between those sizes would otherwise throw.
-            await file.OpenReadStream(8 * 1024 * 1024).CopyToAsync(ms);
+            await using var stream = file.OpenReadStream(8 * 1024 * 1024);
+            await stream.CopyToAsync(ms);
             // The whole file is held in memory as Base64, about 4/3 of its size: an 8 MB file
             // becomes roughly 10.7 MB of text kept until the dialog closes.
             _fileBase64 = Convert.ToBase64String(ms.ToArray());
@@ -305,7 +306,7 @@ namespace TELTATRO.CRM.UI.Components
                 }
 
                 // Step 2: Save the note with the caller-determined type
-                await client.PostAsJsonAsync("NoteStreamCommands/ARM/SaveNote", new
+                (await client.PostAsJsonAsync("NoteStreamCommands/ARM/SaveNote", new
                 {
                     AggregateID = Guid.NewGuid(),
                     RecordID    = OpportunityID,
@@ -319,7 +320,7 @@ namespace TELTATRO.CRM.UI.Components
                         Type        = _selectedNoteType,
                         Attachments = Array.Empty<object>()
                     }
-                });
+                })).EnsureSuccessStatusCode();
 
                 // Step 3: Upload the attached file if present
                 if (!string.IsNullOrEmpty(_fileBase64))

@@ -54,10 +54,11 @@ namespace TELTATRO.CRM.UI.Components.Pages
         private Guid _confirmArchiveContactID = Guid.Empty;
         private string _confirmArchiveContactName = "";
 
-        protected override async Task OnInitializedAsync()
+        // Runs again when the route moves to another company while the page stays mounted.
+        protected override async Task OnParametersSetAsync()
         {
-            // A CompanyID that is not a Guid returns before any loading, so Company stays null and
-            // the page keeps showing "Loading..." indefinitely.
+            // A CompanyID that is not a Guid returns before any loading, so on a first visit
+            // Company stays null and the page keeps showing "Loading..." indefinitely.
             if (!Guid.TryParse(CompanyID, out CompanyGuid)) return;
             _industries = await DefinedListRepo.GetByTypeAsync("Industry");
             _statusLabels = await DefinedListRepo.GetLabelMapAsync("AccountStatusLabel");

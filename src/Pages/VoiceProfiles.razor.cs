@@ -793,9 +793,14 @@ public class VoiceProfiles : ComponentBase
     private void MarkPatternsModified() => _patternsModified = true;
 
     /// <summary>
-    /// Throws away unsaved list edits by parsing the profile's stored JSON again.
+    /// Throws away unsaved list edits by reading the stored profile and parsing its JSON again;
+    /// after a failed save the profile object still holds the edits.
     /// </summary>
-    private void RevertPatterns() => LoadPatternLists();
+    private async Task RevertPatterns()
+    {
+        _profile = await VoiceRepo.GetByIdAsync(_profile!.Id);
+        LoadPatternLists();
+    }
 
     /// <summary>
     /// Creates the profile and then reads it back by the returned id, so the page holds the stored
@@ -933,40 +938,47 @@ public class VoiceProfiles : ComponentBase
     /// </summary>
     private async Task ResolveRefinement(int id, bool apply)
     {
-        if (apply)
+        try
         {
-            // Merge the proposed change into the voice profile content
-            var refinement = _refinements.FirstOrDefault(r => r.Id == id);
-            // If the id is not in the loaded list, nothing is merged, but the status update below
-            // still runs.
-            if (refinement is not null)
+            if (apply)
             {
-                // The marker date is taken from UTC, so the dated label can differ from the user's
-                // local date near midnight.
-                var now = DateTime.UtcNow;
-                var marker = $"{now:yyyy-MM-dd}";
-                // The leading "\n\n" puts the marker on its own line, and the learned text sits on
-                // the line after it. This layout is what RenderContentBlocks looks for, so the new
-                // text shows as highlighted until the next blank line. With a proposed change of
-                // "Use short sentences", the content gains "<!-- REFINED: yyyy-MM-dd -->" and then
-                // "**[Learned yyyy-MM-dd]** Use short sentences".
-                var addition = $"\n\n<!-- REFINED: {marker} -->\n**[Learned {marker}]** {refinement.ProposedChange}";
-                var newContent = _profile!.Content + addition;
-                // The new content is sent together with the version the page currently holds.
-                await VoiceRepo.UpdateContentAsync(_profile.Id, newContent, _profile.Version);
-                // The profile is read again so that the page shows the new content and version.
-                _profile = await VoiceRepo.GetByIdAsync(_profile.Id);
+                // Merge the proposed change into the voice profile content
+                var refinement = _refinements.FirstOrDefault(r => r.Id == id);
+                // If the id is not in the loaded list, nothing is merged, but the status update below
+                // still runs.
+                if (refinement is not null)
+                {
+                    // The marker date is taken from UTC, so the dated label can differ from the user's
+                    // local date near midnight.
+                    var now = DateTime.UtcNow;
+                    var marker = $"{now:yyyy-MM-dd}";
+                    // The leading "\n\n" puts the marker on its own line, and the learned text sits on
+                    // the line after it. This layout is what RenderContentBlocks looks for, so the new
+                    // text shows as highlighted until the next blank line. With a proposed change of
+                    // "Use short sentences", the content gains "<!-- REFINED: yyyy-MM-dd -->" and then
+                    // "**[Learned yyyy-MM-dd]** Use short sentences".
+                    var addition = $"\n\n<!-- REFINED: {marker} -->\n**[Learned {marker}]** {refinement.ProposedChange}";
+                    var newContent = _profile!.Content + addition;
+                    // The new content is sent together with the version the page currently holds.
+                    await VoiceRepo.UpdateContentAsync(_profile.Id, newContent, _profile.Version);
+                    // The profile is read again so that the page shows the new content and version.
+                    _profile = await VoiceRepo.GetByIdAsync(_profile.Id);
+                }
             }
-        }
 
-        await VoiceRepo.UpdateRefinementStatusAsync(id, apply ? "Applied" : "Dismissed");
-        // The full list is reloaded, not only the pending items, so resolved cards stay visible
-        // with their status badge.
-        _refinements = await VoiceRepo.GetRefinementsAsync(_profile!.Id);
-        // The tab badge is computed here from the full list. On page load it comes from a query
-        // for pending items only.
-        _pendingRefinementCount = _refinements.Count(r => r.Status == "Pending");
-        SetStatus(apply ? "Refinement applied and merged into profile." : "Refinement dismissed.", false);
+            await VoiceRepo.UpdateRefinementStatusAsync(id, apply ? "Applied" : "Dismissed");
+            // The full list is reloaded, not only the pending items, so resolved cards stay visible
+            // with their status badge.
+            _refinements = await VoiceRepo.GetRefinementsAsync(_profile!.Id);
+            // The tab badge is computed here from the full list. On page load it comes from a query
+            // for pending items only.
+            _pendingRefinementCount = _refinements.Count(r => r.Status == "Pending");
+            SetStatus(apply ? "Refinement applied and merged into profile." : "Refinement dismissed.", false);
+        }
+        catch (Exception ex)
+        {
+            SetStatus($"Save failed: {ex.Message}", true);
+        }
     }
 
     private void SetStatus(string msg, bool isError)

@@ -329,6 +329,8 @@ public class VoiceRewriteForm : ComponentBase, IAsyncDisposable
             }
 
             var reply = await RewriteRunner.Rewrite(profile, _session.Text);
+            // A voice picked meanwhile has a session of its own, which this reply doesn't belong in.
+            if (_session.ProfileID != profile.Id) return;
             if (reply.Error != null)
             {
                 _error = reply.Error;

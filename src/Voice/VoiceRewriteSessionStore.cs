@@ -71,8 +71,8 @@ public sealed class VoiceRewriteSessionStore : IAsyncDisposable
 
         // Stamped only after the comparison, so the new time never counts as a change.
         session.SavedAtUTC = DateTime.UtcNow;
-        _lastSavedContent = content;
-        await Invoke<bool>("saveItem", KeyFor(session.ProfileID), session.ToJson());
+        if (await Invoke<bool>("saveItem", KeyFor(session.ProfileID), session.ToJson()))
+            _lastSavedContent = content;
     }
 
     public async Task Clear(int profileID)

@@ -122,8 +122,11 @@ public class CompanyDetailTests : CrmTest
     public async Task Archiving_the_company_cascades_and_goes_home()
     {
         var bright = "c0000000-0000-4000-8000-000000000002";
-        var cut = Render<CompanyDetail>(p => p.Add(c => c.CompanyID, bright));
-        cut.WaitForAssertion(() => Assert.Contains("Contacts (2)", cut.Markup));
+        var cut = Render<CompanyDetail>(p => p.Add(c => c.CompanyID, Acme));
+        cut.WaitForAssertion(() => Assert.Contains("ACME", cut.Find("h4").TextContent));
+        cut.Render(p => p.Add(c => c.CompanyID, bright));
+        cut.WaitForAssertion(() => Assert.Contains("BRIGHT", cut.Find("h4").TextContent));
+        Assert.Contains("Contacts (2)", cut.Markup);
         await Click(Button(cut, "Archive Company"));
         await Click(Button(cut, "Yes, Archive"));
 

@@ -40,8 +40,9 @@ public class NoteStreamTests : CrmTest
     }
 
     [Fact]
-    public async Task An_empty_note_and_an_oversized_file_are_refused()
+    public async Task An_empty_note_and_an_oversized_file_are_refused_and_a_refused_save_keeps_the_note()
     {
+        Services.AddHttpClient("NoteStreamDirectClient").AddHttpMessageHandler(() => new RefuseSaveNote());
         var cut = RenderStream();
         cut.WaitForAssertion(() => Assert.Contains("No notes yet.", cut.Markup));
         await Click(Button(cut, "+ Add Note"));
@@ -51,5 +52,17 @@ public class NoteStreamTests : CrmTest
         Assert.Contains("Enter content or attach a file.", cut.Find(".alert-danger").TextContent);
         using var http = new HttpClient { BaseAddress = new Uri(Fixture.ServerUrl) };
         Assert.Equal("false", await http.GetStringAsync("ARM/note-stream/e0000000-0000-4000-8000-000000000001/exists"));
+
+        await Change(cut.Find("textarea"), "Call back Friday.");
+        await Click(cut.Find(".modal-footer .btn-primary"));
+        Assert.Contains("Failed to save note", cut.Find(".alert-danger").TextContent);
+        Assert.Equal("Call back Friday.", cut.Find(".modal textarea").GetAttribute("value"));
+    }
+
+    /// <summary>The note-stream service answering SaveNote with an error status.</summary>
+    private sealed class RefuseSaveNote : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri!.AbsolutePath.EndsWith("/SaveNote") ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable)) : base.SendAsync(request, ct);
     }
 }

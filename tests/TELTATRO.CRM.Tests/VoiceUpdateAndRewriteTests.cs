@@ -2,6 +2,7 @@ using System.Text.Json;
 using Bunit.JSInterop;
 using TELTATRO.CRM.Infrastructure.Voice;
 using TELTATRO.CRM.UI.Components.Pages;
+using TELTATRO.CRM.UI.Components.Voice;
 
 namespace TELTATRO.CRM.Tests;
 
@@ -119,5 +120,18 @@ public class VoiceRewriteTests : VoiceTest
         Assert.Contains("active", cut.FindAll(".nav-tabs button").First(b => b.TextContent.Contains("Submit Update")).ClassName);
         Assert.Equal("Never use \"we\".", cut.Find("textarea[placeholder^='e.g. I never']").GetAttribute("value"));
         Assert.Contains("Sent to Submit Update", cut.Markup);
+    }
+
+    [Fact]
+    public async Task A_voice_picked_while_a_rewrite_runs_does_not_take_its_reply()
+    {
+        var (jordan, casey) = ((await VoiceRepo.GetByIdAsync(1))!, (await VoiceRepo.GetByIdAsync(2))!);
+        var cut = Render<VoiceRewriteForm>(p => p.Add(c => c.Profile, jordan));
+        await Input(cut.Find("#rewrite-input"), "hi dana, we met at the expo.");
+        var rewrite = Click(cut.FindAll("button").First(b => b.TextContent.Contains("Rewrite as Jordan")));
+        cut.Render(p => p.Add(c => c.Profile, casey));
+        await rewrite;
+        Assert.Empty(cut.FindAll("textarea[aria-label='Rewritten text']"));
+        Assert.Equal("hi dana, we met at the expo.", cut.Find("#rewrite-input").GetAttribute("value"));
     }
 }
