@@ -1,15 +1,19 @@
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using TELTATRO.CRM.Core.Model;
+using TELTATRO.Data.Core.Repositories;
 
 namespace TELTATRO.CRM.UI.Components
 {
-    public class ActivityTimeline : global::Microsoft.AspNetCore.Components.ComponentBase
+    public class ActivityTimeline : ComponentBase
     {
-        protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             // Events starts as an empty list rather than null, so the first render before loading
             // finishes shows "No activity yet."
-            if (global::System.Linq.Enumerable.Any<global::TELTATRO.CRM.Core.Model.ActivityEvent>((global::System.Collections.Generic.IEnumerable<global::TELTATRO.CRM.Core.Model.ActivityEvent>)Events))
+            if (Events.Any())
             {
                 __builder.OpenElement(0, "div");
                 __builder.AddAttribute(1, "class", "border-start border-2 border-primary ps-3 ms-2");
@@ -23,8 +27,7 @@ namespace TELTATRO.CRM.UI.Components
                     // container.
                     __builder.AddAttribute(6, "style", "left:-22px; top:2px;");
                     __builder.OpenElement(7, "span");
-                    __builder.AddAttribute(8, "class", "d-inline-block rounded-circle " + (
-IconBg (e .EventType)));
+                    __builder.AddAttribute(8, "class", "d-inline-block rounded-circle " + IconBg(e.EventType));
                     __builder.AddAttribute(9, "style", "width:12px; height:12px;");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -67,24 +70,24 @@ IconBg (e .EventType)));
             }
         }
 
-        #region I-Props
+        #region Parameters
         /// <summary>
         /// Maximum number of entries shown. The default is 20.
         /// </summary>
-        [global::Microsoft.AspNetCore.Components.Parameter] public int Limit { get; set; } = 20;
-        [global::Microsoft.AspNetCore.Components.Parameter] public global::System.Guid? OpportunityID { get; set; }
-        [global::Microsoft.AspNetCore.Components.Parameter] public global::System.Guid? CompanyID { get; set; }
-        #endregion I-Props
+        [Parameter] public int Limit { get; set; } = 20;
+        [Parameter] public Guid? OpportunityID { get; set; }
+        [Parameter] public Guid? CompanyID { get; set; }
+        #endregion Parameters
 
-        #region I-Fields
-        private global::System.Collections.Generic.List<global::TELTATRO.CRM.Core.Model.ActivityEvent> Events = new();
-        #endregion I-Fields
+        #region Fields
+        private List<ActivityEvent> Events = new();
+        #endregion Fields
 
-        #region I-Inject
-        [global::Microsoft.AspNetCore.Components.Inject] private global::TELTATRO.Data.Core.Repositories.IEntityRepositoryCache<global::TELTATRO.CRM.Core.Model.ActivityEvent, global::System.Guid> ActivityRepoCache { get; set; } = default!;
-        #endregion I-Inject
+        #region Injected services
+        [Inject] private IEntityRepositoryCache<ActivityEvent, Guid> ActivityRepoCache { get; set; } = default!;
+        #endregion Injected services
 
-        protected override async global::System.Threading.Tasks.Task OnParametersSetAsync()
+        protected override async Task OnParametersSetAsync()
         {
             // Activity is read only from the "ARM" tenant's repository, whichever tenant the host
             // page is in.
@@ -92,7 +95,7 @@ IconBg (e .EventType)));
             // The whole event set is loaded and then filtered and sorted in memory, so the cost
             // grows with all stored activity, not with Limit.
             var all = await repo.GetAll();
-            IEnumerable<TELTATRO.CRM.Core.Model.ActivityEvent> events = all;
+            IEnumerable<ActivityEvent> events = all;
             // OpportunityID takes precedence: when both IDs are set, CompanyID is ignored. With
             // neither set, events from every deal and company are shown.
             if (OpportunityID.HasValue)
