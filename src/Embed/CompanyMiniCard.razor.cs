@@ -203,9 +203,8 @@ public class CompanyMiniCard : ComponentBase
 
             if (!string.IsNullOrWhiteSpace(CrmDeepLinkBaseUrl))
             {
-                // Trailing slashes are trimmed so the base URL can be given with or without one;
-                // the id is read through the PersistableEntityMinimal cast.
-                var link = $"{CrmDeepLinkBaseUrl.TrimEnd('/')}/company/{((TELTATRO.Data.Core.PersistableEntityMinimal)company)._id}";
+                // Trailing slashes are trimmed so the base URL can be given with or without one.
+                var link = $"{CrmDeepLinkBaseUrl.TrimEnd('/')}/company/{company._id}";
                 builder.OpenElement(79, "div");
                 builder.AddAttribute(80, "class", "crm-mini-card__cta");
                 builder.AddAttribute(81, Scope);

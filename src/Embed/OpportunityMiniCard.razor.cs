@@ -163,7 +163,7 @@ public class OpportunityMiniCard : ComponentBase
 
             if (!string.IsNullOrWhiteSpace(CrmDeepLinkBaseUrl))
             {
-                var link = $"{CrmDeepLinkBaseUrl.TrimEnd('/')}/opportunity/{((TELTATRO.Data.Core.PersistableEntityMinimal)opp)._id}";
+                var link = $"{CrmDeepLinkBaseUrl.TrimEnd('/')}/opportunity/{opp._id}";
                 builder.OpenElement(47, "div");
                 builder.AddAttribute(48, "class", "crm-mini-card__cta");
                 builder.OpenElement(49, "a");
