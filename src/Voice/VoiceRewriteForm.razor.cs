@@ -222,7 +222,7 @@ public class VoiceRewriteForm : ComponentBase, IAsyncDisposable
         if (RewriteChips.Count > 0)
         {
             builder.OpenComponent<VoicePatternChips>(95);
-            builder.AddComponentParameter(96, "Chips", (IReadOnlyList<VoicePatternChip>)RewriteChips);
+            builder.AddComponentParameter(96, "Chips", RewriteChips);
             builder.AddComponentParameter(97, "OwnerName", Profile.OwnerName);
             builder.CloseComponent();
         }
