@@ -183,7 +183,7 @@ public class ContactEdit : ComponentBase
 		// A malformed id returns early and leaves the page in its loading state.
 		if (!Guid.TryParse(ContactID, out var contactId)) return;
 
-ContactRecord = await CrmApi.GetContactAsync(contactId);
+		ContactRecord = await CrmApi.GetContactAsync(contactId);
 		if (ContactRecord == null) return;
 
 		Edit_First = ContactRecord.FirstName ?? "";
@@ -205,9 +205,9 @@ ContactRecord = await CrmApi.GetContactAsync(contactId);
 	{
 		if (ContactRecord == null) return;
 
-// The command targets the company aggregate, with the contact picked out by ContactID; a fresh ID
-// is made per save. Empty buffers are sent as empty strings, not null.
-var cmd = new UpdateContact
+		// The command targets the company aggregate, with the contact picked out by ContactID; a fresh ID
+		// is made per save. Empty buffers are sent as empty strings, not null.
+		var cmd = new UpdateContact
 		{
 			ID = Guid.NewGuid(),
 			AggregateID = CompanyAggID,

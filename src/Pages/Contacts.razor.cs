@@ -178,8 +178,7 @@ public class Contacts : ComponentBase
 
 	protected override async Task OnInitializedAsync()
 	{
-var data = await CrmApi.GetContactsAsync();
-		All = data;
+		All = await CrmApi.GetContactsAsync();
 		ApplyFilter();
 	}
 
