@@ -429,8 +429,8 @@ public class CronJobs : ComponentBase
                     var description = jobEl.TryGetProperty("description", out var d)
                         ? (d.GetString() ?? "")
                         : "";
-                    var scheduleCron = jobEl.TryGetProperty("schedule", out var s1)
-                        ? (s1.GetString() ?? "")
+                    var scheduleCron = jobEl.TryGetProperty("schedule", out var sc)
+                        ? (sc.GetString() ?? "")
                         : "";
                     // schedulerTimezone is the zone the cron job actually
                     // fires in (cron-service's TZ env var). The humanizer
@@ -450,7 +450,7 @@ public class CronJobs : ComponentBase
 
                     // A job with no matching log row leaves every Last field null, and these
                     // render as dashes.
-                    var last = lastByJob.TryGetValue(jobName, out var l1) ? l1 : null;
+                    var last = lastByJob.TryGetValue(jobName, out var lastLog) ? lastLog : null;
                     var rawOutput = last?.OutputSummary;
                     var prereqs = new List<Prereq>();
                     if (jobEl.TryGetProperty("prerequisites", out var pr) && pr.ValueKind == JsonValueKind.Array)
@@ -675,7 +675,7 @@ public class CronJobs : ComponentBase
             try { utcMoment = TimeZoneInfo.ConvertTimeToUtc(unspecified, schedTz); }
             catch { utcMoment = DateTime.SpecifyKind(unspecified, DateTimeKind.Utc); }
             var displayLocal = TimeZoneInfo.ConvertTimeFromUtc(utcMoment, _displayTz);
-            return displayLocal.ToString(mm == 0 ? "h:mm tt" : "h:mm tt");
+            return displayLocal.ToString("h:mm tt");
         }
 
         var tzLabel = AbbrevForTz(_displayTzId, _displayTz, refUtc);
