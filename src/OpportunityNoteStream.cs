@@ -17,7 +17,7 @@ namespace TELTATRO.CRM.UI.Components
     /// <summary>
     /// Compact Note Stream panel for an Opportunity record.
     /// </summary>
-    public class OpportunityNoteStream : global::Microsoft.AspNetCore.Components.ComponentBase
+    public class OpportunityNoteStream : ComponentBase
     {
         global::NS.UI.Components.NoteStreamTimelineForRecord? _timeline;
 
@@ -226,11 +226,11 @@ namespace TELTATRO.CRM.UI.Components
             }
         }
 
-        [global::Microsoft.AspNetCore.Components.Parameter, global::Microsoft.AspNetCore.Components.EditorRequired]
+        [Parameter, EditorRequired]
         public Guid OpportunityID { get; set; }
-        [global::Microsoft.AspNetCore.Components.Parameter]
+        [Parameter]
         public string? OpportunityName { get; set; }
-        [global::Microsoft.AspNetCore.Components.Parameter]
+        [Parameter]
         public List<NoteTypeOption> NoteTypes { get; set; } = new();
 
         protected override void OnInitialized()
@@ -396,7 +396,7 @@ namespace TELTATRO.CRM.UI.Components
             if (def is not null) _selectedNoteType = def.Value;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         private IHttpClientFactory HttpClientFactory { get; set; } = default!;
 
         /// <summary>
