@@ -429,8 +429,8 @@ public class CronJobs : ComponentBase
                     var description = jobEl.TryGetProperty("description", out var d)
                         ? (d.GetString() ?? "")
                         : "";
-                    var scheduleCron = jobEl.TryGetProperty("schedule", out var sc)
-                        ? (sc.GetString() ?? "")
+                    var scheduleCron = jobEl.TryGetProperty("schedule", out var schedule)
+                        ? (schedule.GetString() ?? "")
                         : "";
                     // schedulerTimezone is the zone the cron job actually
                     // fires in (cron-service's TZ env var). The humanizer
