@@ -3,6 +3,9 @@ using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.Infrastructure.DataAccess;
 using Microsoft.AspNetCore.Components;
 using TELTATRO.CRM.Core.Domain.Account.Commands;
+using TELTATRO.CRM.Core.Domain.Account.Model.AccountParts;
+using TELTATRO.CRM.Core.Domain.Journey.Commands;
+using TELTATRO.CRM.Core.Domain.Opportunity.Commands;
 
 namespace TELTATRO.CRM.UI.Components.Pages
 {
@@ -113,9 +116,9 @@ namespace TELTATRO.CRM.UI.Components.Pages
             var cmd = new QualifyLead
             {
                 ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe",
-                WorkstreamScore = byte.TryParse(QualifyWS, out var ws) ? ws : (byte?)null,
-                B380Score = byte.TryParse(QualifyB3, out var b3) ? b3 : (byte?)null,
-                Recommendation = Enum.TryParse<TELTATRO.CRM.Core.Domain.Account.Model.AccountParts.Recommendation>(QualifyRec, out var r) ? r : (TELTATRO.CRM.Core.Domain.Account.Model.AccountParts.Recommendation?)null,
+                WorkstreamScore = byte.TryParse(QualifyWS, out var ws) ? ws : null,
+                B380Score = byte.TryParse(QualifyB3, out var b3) ? b3 : null,
+                Recommendation = Enum.TryParse<Recommendation>(QualifyRec, out var r) ? r : null,
             };
             await MessageDispatcher.SendCommand(cmd);
 
@@ -135,7 +138,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
             // sends no command that changes AccountStatus.
             if (Company == null || string.IsNullOrWhiteSpace(PromoteOppName)) return;
             var oppID = Guid.NewGuid();
-            var cmd = new TELTATRO.CRM.Core.Domain.Opportunity.Commands.CreateOpportunity
+            var cmd = new CreateOpportunity
             {
                 ID = Guid.NewGuid(), AggregateID = oppID, CreatedBy = "jdoe",
                 CompanyAggregateID = CompanyGuid,
@@ -189,7 +192,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
             if (Company == null || string.IsNullOrWhiteSpace(NewOpp_Name)) return;
 
             var newOppID = Guid.NewGuid();
-            var cmd = new TELTATRO.CRM.Core.Domain.Opportunity.Commands.CreateOpportunity
+            var cmd = new CreateOpportunity
             {
                 ID = Guid.NewGuid(), AggregateID = newOppID, CreatedBy = "jdoe",
                 CompanyAggregateID = CompanyGuid,
@@ -211,7 +214,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
         private async Task SaveCompanyDetails()
         {
             if (Company == null) return;
-            var cmd = new TELTATRO.CRM.Core.Domain.Account.Commands.UpdateAccountDetails
+            var cmd = new UpdateAccountDetails
             {
                 ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe",
                 OrgCode = Edit_OrgCode?.ToUpperInvariant(), OrgName = Edit_OrgName, OrgPhone = Edit_OrgPhone,
@@ -224,7 +227,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
             // other details does not re-emit unchanged notes.
             if (Edit_LeadNotes != (Company.LeadNotes ?? ""))
             {
-                var notesCmd = new TELTATRO.CRM.Core.Domain.Account.Commands.SetLeadNotes
+                var notesCmd = new SetLeadNotes
                 {
                     ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe",
                     LeadNotes = Edit_LeadNotes,
@@ -243,7 +246,7 @@ namespace TELTATRO.CRM.UI.Components.Pages
         {
             // Clearing the id first closes the confirm dialog before the awaits run.
             _confirmArchiveContactID = Guid.Empty;
-            var cmd = new TELTATRO.CRM.Core.Domain.Account.Commands.ArchiveContact
+            var cmd = new ArchiveContact
             {
                 ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe",
                 ContactID = contactID,
@@ -272,14 +275,14 @@ namespace TELTATRO.CRM.UI.Components.Pages
             // steps never run and the company is left partly archived.
             foreach (var s in activeSeqs.Where(s => oppIDs.Contains(s.OpportunityAggregateID)))
             {
-                var cancelCmd = new TELTATRO.CRM.Core.Domain.Journey.Commands.CancelSequence { ID = Guid.NewGuid(), AggregateID = s._id, CreatedBy = "jdoe", Reason = "Company archived" };
+                var cancelCmd = new CancelSequence { ID = Guid.NewGuid(), AggregateID = s._id, CreatedBy = "jdoe", Reason = "Company archived" };
                 await MessageDispatcher.SendCommand(cancelCmd);
             }
 
             // 2. Archive opportunities
             foreach (var opp in Opportunities)
             {
-                var archiveOpp = new TELTATRO.CRM.Core.Domain.Opportunity.Commands.ArchiveOpportunity { ID = Guid.NewGuid(), AggregateID = opp._id, CreatedBy = "jdoe", Reason = "Company archived" };
+                var archiveOpp = new ArchiveOpportunity { ID = Guid.NewGuid(), AggregateID = opp._id, CreatedBy = "jdoe", Reason = "Company archived" };
                 await MessageDispatcher.SendCommand(archiveOpp);
             }
 
@@ -289,12 +292,12 @@ namespace TELTATRO.CRM.UI.Components.Pages
                 // ArchiveContact targets the company aggregate, with the contact named by
                 // ContactID, because contacts live inside the account rather than as aggregates of
                 // their own.
-                var archiveContact = new TELTATRO.CRM.Core.Domain.Account.Commands.ArchiveContact { ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe", ContactID = c._id };
+                var archiveContact = new ArchiveContact { ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe", ContactID = c._id };
                 await MessageDispatcher.SendCommand(archiveContact);
             }
 
             // 4. Archive company
-            var cmd = new TELTATRO.CRM.Core.Domain.Account.Commands.ArchiveAccount { ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe" };
+            var cmd = new ArchiveAccount { ID = Guid.NewGuid(), AggregateID = CompanyGuid, CreatedBy = "jdoe" };
             await MessageDispatcher.SendCommand(cmd);
 
             // forceLoad makes a full page reload rather than a client-side route change, so this
