@@ -1,3 +1,5 @@
+using TELTATRO.CRM.Core.Model;
+using TELTATRO.CRM.UI.Components.Api;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -14,10 +16,10 @@ public class CompanyMiniCard : ComponentBase
 
     [Parameter, EditorRequired] public Guid Id { get; set; }
     [Parameter] public string? CrmDeepLinkBaseUrl { get; set; }
-    [Inject] private TELTATRO.CRM.UI.Components.Api.ICrmApiClient CrmApi { get; set; } = null!;
+    [Inject] private ICrmApiClient CrmApi { get; set; } = null!;
 
-    private TELTATRO.CRM.Core.Model.OrganizationAccount? _company;
-    private List<TELTATRO.CRM.Core.Model.Contact> _contacts = new();
+    private OrganizationAccount? _company;
+    private List<Contact> _contacts = new();
     private bool _loading = true;
     private string? _error;
 

@@ -1,3 +1,4 @@
+using TELTATRO.CRM.Core.Model;
 using TELTATRO.CRM.UI.Components.Api;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -14,8 +15,8 @@ public class OpportunityMiniCard : ComponentBase
     [Parameter] public string? CrmDeepLinkBaseUrl { get; set; }
     [Inject] private ICrmApiClient CrmApi { get; set; } = null!;
 
-    private TELTATRO.CRM.Core.Model.OpportunityRecord? _opp;
-    private TELTATRO.CRM.UI.Components.Api.CompanyDetails? _companyDetails;
+    private OpportunityRecord? _opp;
+    private CompanyDetails? _companyDetails;
     private bool _loading = true;
     private string? _error;
 
