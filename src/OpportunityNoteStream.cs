@@ -11,6 +11,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using NS.UI.Components;
+using Syncfusion.Blazor.RichTextEditor;
 
 namespace TELTATRO.CRM.UI.Components
 {
@@ -19,28 +21,28 @@ namespace TELTATRO.CRM.UI.Components
     /// </summary>
     public class OpportunityNoteStream : ComponentBase
     {
-        global::NS.UI.Components.NoteStreamTimelineForRecord? _timeline;
+        NoteStreamTimelineForRecord? _timeline;
 
         private string? _errorMessage;
 
         // Local note dialog state
-        private List<Syncfusion.Blazor.RichTextEditor.ToolbarItemModel> _toolbarItems = new List<Syncfusion.Blazor.RichTextEditor.ToolbarItemModel>()
+        private List<ToolbarItemModel> _toolbarItems = new List<ToolbarItemModel>()
         {
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Bold, Tooltip = "Bold" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Italic, Tooltip = "Italic" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Underline, Tooltip = "Underline" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.FontSize, Tooltip = "Font Size" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.FontColor, Tooltip = "Font Color" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.BackgroundColor, Tooltip = "Background Color" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.BulletFormatList, Tooltip = "Bullet List" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.NumberFormatList, Tooltip = "Numbered List" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Separator },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.CreateLink, Tooltip = "Link" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Image, Tooltip = "Image" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.CreateTable, Tooltip = "Table" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.Separator },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.ClearFormat, Tooltip = "Clear Formatting" },
-            new Syncfusion.Blazor.RichTextEditor.ToolbarItemModel { Command = Syncfusion.Blazor.RichTextEditor.ToolbarCommand.SourceCode, Tooltip = "Source Code" }
+            new ToolbarItemModel { Command = ToolbarCommand.Bold, Tooltip = "Bold" },
+            new ToolbarItemModel { Command = ToolbarCommand.Italic, Tooltip = "Italic" },
+            new ToolbarItemModel { Command = ToolbarCommand.Underline, Tooltip = "Underline" },
+            new ToolbarItemModel { Command = ToolbarCommand.FontSize, Tooltip = "Font Size" },
+            new ToolbarItemModel { Command = ToolbarCommand.FontColor, Tooltip = "Font Color" },
+            new ToolbarItemModel { Command = ToolbarCommand.BackgroundColor, Tooltip = "Background Color" },
+            new ToolbarItemModel { Command = ToolbarCommand.BulletFormatList, Tooltip = "Bullet List" },
+            new ToolbarItemModel { Command = ToolbarCommand.NumberFormatList, Tooltip = "Numbered List" },
+            new ToolbarItemModel { Command = ToolbarCommand.Separator },
+            new ToolbarItemModel { Command = ToolbarCommand.CreateLink, Tooltip = "Link" },
+            new ToolbarItemModel { Command = ToolbarCommand.Image, Tooltip = "Image" },
+            new ToolbarItemModel { Command = ToolbarCommand.CreateTable, Tooltip = "Table" },
+            new ToolbarItemModel { Command = ToolbarCommand.Separator },
+            new ToolbarItemModel { Command = ToolbarCommand.ClearFormat, Tooltip = "Clear Formatting" },
+            new ToolbarItemModel { Command = ToolbarCommand.SourceCode, Tooltip = "Source Code" }
         };
 
         private bool _addNoteVisible = false;
@@ -86,7 +88,7 @@ namespace TELTATRO.CRM.UI.Components
                 __builder.CloseElement();
             }
 
-            __builder.OpenComponent<global::NS.UI.Components.NoteStreamTimelineForRecord>(21);
+            __builder.OpenComponent<NoteStreamTimelineForRecord>(21);
             __builder.AddComponentParameter(22, "TenantCode", "ARM");
             // RecordID and TenantCode here must match the values used in SubmitNote, or the
             // timeline will not show the notes saved from this panel.
@@ -102,7 +104,7 @@ namespace TELTATRO.CRM.UI.Components
             __builder.AddComponentParameter(32, "CreatedByUserName", "noteuser");
             __builder.AddComponentParameter(33, "IsPhone", false);
             // Holds the timeline instance so SubmitNote can call RefreshEvents on it after a save.
-            __builder.AddComponentReferenceCapture(34, __value => _timeline = (global::NS.UI.Components.NoteStreamTimelineForRecord)__value);
+            __builder.AddComponentReferenceCapture(34, __value => _timeline = (NoteStreamTimelineForRecord)__value);
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.CloseElement();
@@ -159,14 +161,14 @@ namespace TELTATRO.CRM.UI.Components
                 __builder.OpenElement(68, "div");
                 __builder.AddAttribute(69, "class", "mb-3");
                 __builder.AddMarkupContent(70, "<label class=\"form-label small fw-semibold\">Content</label>\n                        ");
-                __builder.OpenComponent<Syncfusion.Blazor.RichTextEditor.SfRichTextEditor>(71);
+                __builder.OpenComponent<SfRichTextEditor>(71);
                 __builder.AddComponentParameter(72, "Height", "200px");
                 __builder.AddComponentParameter(73, "Placeholder", "Enter note...");
                 __builder.AddComponentParameter(74, "Value", _noteContent);
                 __builder.AddComponentParameter(75, "ValueChanged", EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _noteContent = __value, _noteContent)));
                 __builder.AddComponentParameter(76, "ValueExpression", (System.Linq.Expressions.Expression<Func<string?>>)(() => _noteContent));
                 __builder.AddAttribute(77, "ChildContent", (RenderFragment)((__builder2) => {
-                    __builder2.OpenComponent<Syncfusion.Blazor.RichTextEditor.RichTextEditorToolbarSettings>(78);
+                    __builder2.OpenComponent<RichTextEditorToolbarSettings>(78);
                     __builder2.AddComponentParameter(79, "Items", _toolbarItems);
                     __builder2.CloseComponent();
                 }));
